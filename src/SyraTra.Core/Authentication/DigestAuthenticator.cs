@@ -151,6 +151,7 @@ namespace SyraTra.Core.Authentication
             // Configure for digest authentication
             client.ClientCredentials.UserName.UserName = credentials.Username;
             client.ClientCredentials.UserName.Password = credentials.Password;
+            client.ClientCredentials.HttpDigest.ClientCredential = new System.Net.NetworkCredential(credentials.Username, credentials.Password);
             
             // SOAP-level Digest Authentication
             // This is needed for cameras that require Digest auth at the SOAP level

@@ -30,7 +30,7 @@ namespace SyraTra.Core.Authentication
             var authHeaderValue = new AuthenticationHeaderValue("Basic", authHeader);
             
             // Use appropriate SOAP content type based on version
-            var contentType = credentials.SoapVersion == Models.SoapVersion.Soap11 
+            var contentType = credentials.SoapVersion == OnvifSoapVersion.Soap11 
                 ? "text/xml" 
                 : "application/soap+xml";
                 

@@ -142,6 +142,7 @@ namespace SyraTra.Core.Authentication
             // Configure client credentials
             client.ClientCredentials.UserName.UserName = credentials.Username;
             client.ClientCredentials.UserName.Password = credentials.Password;
+            client.ClientCredentials.HttpDigest.ClientCredential = new System.Net.NetworkCredential(credentials.Username, credentials.Password);
             
             // SOAP-level Digest Authentication settings
             var binding = client.Endpoint.Binding as BasicHttpBinding;

@@ -319,14 +319,14 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private string BuildGetEventPropertiesRequest()
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var soapRequest = $@"<?xml version='1.0' encoding='UTF-8'?>
 <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:tev='http://www.onvif.org/ver10/events/wsdl'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <tev:GetEventProperties/>
     </soap:Body>
@@ -343,7 +343,7 @@ public class OnvifEventsService : IEventsService
         TimeSpan? initialTerminationTime,
         Dictionary<string, string>? subscriptionPolicy)
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var filterXml = "";
@@ -372,7 +372,7 @@ public class OnvifEventsService : IEventsService
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:tev='http://www.onvif.org/ver10/events/wsdl'
                xmlns:wsnt='http://docs.oasis-open.org/wsn/b-2'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <tev:CreatePullPointSubscription>
             {filterXml}
@@ -389,14 +389,14 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private string BuildPullMessagesRequest(TimeSpan timeout, int messageLimit)
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var soapRequest = $@"<?xml version='1.0' encoding='UTF-8'?>
 <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:tev='http://www.onvif.org/ver10/events/wsdl'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <tev:PullMessages>
             <tev:Timeout>PT{(int)timeout.TotalSeconds}S</tev:Timeout>
@@ -413,7 +413,7 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private string BuildRenewRequest(TimeSpan terminationTime)
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var terminationTimeStr = DateTime.UtcNow.Add(terminationTime);
@@ -421,7 +421,7 @@ public class OnvifEventsService : IEventsService
 <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:wsnt='http://docs.oasis-open.org/wsn/b-2'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <wsnt:Renew>
             <wsnt:TerminationTime>{terminationTimeStr:yyyy-MM-ddTHH:mm:ss.fffZ}</wsnt:TerminationTime>
@@ -437,14 +437,14 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private string BuildUnsubscribeRequest()
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var soapRequest = $@"<?xml version='1.0' encoding='UTF-8'?>
 <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:wsnt='http://docs.oasis-open.org/wsn/b-2'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <wsnt:Unsubscribe/>
     </soap:Body>
@@ -458,14 +458,14 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private string BuildSetSynchronizationPointRequest()
     {
-        var securityHeader = _authenticator is WsseAuthenticator wsse
+        var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
             : "";
         var soapRequest = $@"<?xml version='1.0' encoding='UTF-8'?>
 <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                xmlns:wsa='http://www.w3.org/2005/08/addressing'
                xmlns:tev='http://www.onvif.org/ver10/events/wsdl'>
-    {securityHeader}
+    <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <tev:SetSynchronizationPoint/>
     </soap:Body>

@@ -39,7 +39,7 @@ public class OnvifImagingService : IImagingService
     {
         var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
         {
-            Content = new StringContent(BuildGetImagingSettingsRequest(videoSourceToken), Encoding.UTF8, "application/soap+xml")
+            Content = new StringContent(WsseSoapHeader.AddTo(BuildGetImagingSettingsRequest(videoSourceToken), _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
         };
 
         var authHeader = await _authenticator.GetAuthHeaderAsync(request, _credentials);
@@ -56,7 +56,7 @@ public class OnvifImagingService : IImagingService
     {
         var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
         {
-            Content = new StringContent(BuildSetImagingSettingsRequest(videoSourceToken, settings), Encoding.UTF8, "application/soap+xml")
+            Content = new StringContent(WsseSoapHeader.AddTo(BuildSetImagingSettingsRequest(videoSourceToken, settings), _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
         };
 
         var authHeader = await _authenticator.GetAuthHeaderAsync(request, _credentials);
@@ -70,7 +70,7 @@ public class OnvifImagingService : IImagingService
     {
         var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
         {
-            Content = new StringContent(BuildGetImagingOptionsRequest(videoSourceToken), Encoding.UTF8, "application/soap+xml")
+            Content = new StringContent(WsseSoapHeader.AddTo(BuildGetImagingOptionsRequest(videoSourceToken), _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
         };
 
         var authHeader = await _authenticator.GetAuthHeaderAsync(request, _credentials);

@@ -71,7 +71,7 @@ public class OnvifMedia2Service : IMediaService
     private readonly ILogger<OnvifMedia2Service>? _logger;
     private readonly OnvifCredentials _credentials;
     private readonly string _deviceEndpoint;
-    private readonly WsseAuthenticator _wsseAuthenticator;
+    private readonly IAuthenticator _wsseAuthenticator;
 
     public OnvifMedia2Service(HttpClient httpClient, OnvifCredentials credentials, string deviceEndpoint, ILogger<OnvifMedia2Service>? logger = null, IAuthenticator? authenticator = null)
     {
@@ -80,7 +80,7 @@ public class OnvifMedia2Service : IMediaService
         // The Media2 endpoint is derived from the device service endpoint.
         _deviceEndpoint = deviceEndpoint.Replace("/device_service", "/Media2");
         _logger = logger;
-        _wsseAuthenticator = (WsseAuthenticator)(authenticator ?? new WsseAuthenticator());
+        _wsseAuthenticator = authenticator ?? new WsseAuthenticator();
     }
     
     public async Task<string> GetSnapshotUri(string profileToken)
@@ -90,7 +90,7 @@ public class OnvifMedia2Service : IMediaService
             var soapRequest = BuildGetSnapshotUriRequest(profileToken);
             var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
             {
-                Content = new StringContent(soapRequest, System.Text.Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), System.Text.Encoding.UTF8, "application/soap+xml")
             };
 
             var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(
@@ -118,7 +118,7 @@ public class OnvifMedia2Service : IMediaService
             var soapRequest = BuildGetProfilesRequest();
             var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
             {
-                Content = new StringContent(soapRequest, Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
 
             var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(
@@ -156,7 +156,7 @@ public class OnvifMedia2Service : IMediaService
             var soapRequest = BuildGetStreamUriRequest(profileToken);
             var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
             {
-                Content = new StringContent(soapRequest, Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
 
             var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(

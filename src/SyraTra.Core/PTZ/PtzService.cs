@@ -4,9 +4,6 @@ using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using SyraTra.Core.Models.PTZ;
 using SyraTra.Core.Models.Authentication;
-using SyraTra.Core.Models.Configuration;
-using SyraTra.Core.Helpers;
-using SyraTra.Core.Services;
 using SyraTra.Core.Authentication;
 
 namespace SyraTra.Core.PTZ;
@@ -360,7 +357,7 @@ public class PtzService : IPtzService
         _logger.LogDebug("PTZ Service using authenticator: {AuthType}", _authenticator?.GetType().Name ?? "None");
 
         // If using WsseAuthenticator, apply WSSE token
-        if (_authenticator is WsseAuthenticator wsseAuth)
+        if (_authenticator is IWsseAuthenticator wsseAuth)
         {
             var wsseHeaderString = wsseAuth.GenerateWsseSecurityHeader(_credentials);
             var wsseHeader = XElement.Parse(wsseHeaderString);
@@ -387,7 +384,7 @@ public class PtzService : IPtzService
         };
 
         // For HTTP-based authentication (Basic, Digest, etc.)
-        if (_authenticator != null && _authenticator is not WsseAuthenticator)
+        if (_authenticator != null && _authenticator is not IWsseAuthenticator)
         {
             try
             {

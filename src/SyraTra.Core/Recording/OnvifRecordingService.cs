@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using SyraTra.Core.Contracts.Recording;
 using SyraTra.Core.Models.Authentication;
 using SyraTra.Core.Models.Recording;
 using SyraTra.Core.Authentication;

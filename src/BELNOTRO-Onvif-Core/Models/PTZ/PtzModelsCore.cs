@@ -64,4 +64,38 @@ namespace SyraTra.Core.Models.PTZ
         public PanTiltStatus? PanTilt { get; set; }
         public ZoomStatus? Zoom { get; set; }
     }
+
+    /// <summary>
+    /// PTZ Position structure
+    /// </summary>
+    public class PtzPosition
+    {
+        public float Pan { get; set; }
+        public float Tilt { get; set; }
+        public float Zoom { get; set; }
+    }
+
+    /// <summary>
+    /// PTZ Preset structure
+    /// </summary>
+    public class PtzPreset
+    {
+        public string Token { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public PtzPosition? Position { get; set; }
+    }
+
+    /// <summary>
+    /// PTZ Tour (tours are declared not implemented in this version)
+    /// </summary>
+    public class PtzTour
+    {
+    }
+
+    /// <summary>
+    /// PTZ Tour options (tours are declared not implemented in this version)
+    /// </summary>
+    public class TourOptions
+    {
+    }
 }

@@ -88,4 +88,148 @@ namespace SyraTra.Core.Models.Recording
         public bool RTP_RTSP_TCP { get; set; }
         public float RTSPTimeoutRange { get; set; }
     }
+
+    /// <summary>
+    /// Recording structure
+    /// </summary>
+    public class Recording
+    {
+        public string RecordingToken { get; set; } = string.Empty;
+        public RecordingConfiguration Configuration { get; set; } = new RecordingConfiguration();
+        public List<Track> Tracks { get; set; } = new List<Track>();
+    }
+
+    /// <summary>
+    /// Recording Configuration structure
+    /// </summary>
+    public class RecordingConfiguration
+    {
+        public RecordingSource? Source { get; set; }
+        public string Content { get; set; } = string.Empty;
+        public TimeSpan? MaximumRetentionTime { get; set; }
+    }
+
+    /// <summary>
+    /// Recording Source Information structure
+    /// </summary>
+    public class RecordingSourceInformation
+    {
+        public string SourceId { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Location { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
+        public string Address { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Source of a recording (the same information under the name its configuration uses)
+    /// </summary>
+    public class RecordingSource : RecordingSourceInformation
+    {
+    }
+
+    /// <summary>
+    /// Track structure
+    /// </summary>
+    public class Track
+    {
+        public string TrackToken { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
+        public TrackType TrackType { get; set; }
+        public DateTime? DataFrom { get; set; }
+        public DateTime? DataTo { get; set; }
+    }
+
+    /// <summary>
+    /// Recording Job structure
+    /// </summary>
+    public class RecordingJob
+    {
+        public string JobToken { get; set; } = string.Empty;
+        public RecordingJobConfiguration JobConfiguration { get; set; } = new RecordingJobConfiguration();
+    }
+
+    /// <summary>
+    /// Recording Job Configuration structure
+    /// </summary>
+    public class RecordingJobConfiguration
+    {
+        public string RecordingToken { get; set; } = string.Empty;
+        public RecordingJobMode Mode { get; set; }
+        public int Priority { get; set; }
+    }
+
+    /// <summary>
+    /// Recording Job State structure
+    /// </summary>
+    public class RecordingJobState
+    {
+        public string State { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Search Scope structure
+    /// </summary>
+    public class SearchScope
+    {
+        public List<SourceReference> IncludedSources { get; set; } = new List<SourceReference>();
+        public List<string> IncludedRecordings { get; set; } = new List<string>();
+        public string? RecordingInformationFilter { get; set; }
+    }
+
+    /// <summary>
+    /// Source Reference structure
+    /// </summary>
+    public class SourceReference
+    {
+        public string Token { get; set; } = string.Empty;
+        public string? Type { get; set; }
+    }
+
+    /// <summary>
+    /// Find Recording Result structure
+    /// </summary>
+    public class FindRecordingResult
+    {
+        public string RecordingToken { get; set; } = string.Empty;
+        public RecordingInformation RecordingInformation { get; set; } = new RecordingInformation();
+        public List<TrackInformation> TrackInformation { get; set; } = new List<TrackInformation>();
+    }
+
+    /// <summary>
+    /// Track Information structure
+    /// </summary>
+    public class TrackInformation
+    {
+        public string TrackToken { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
+        public TrackType TrackType { get; set; }
+        public DateTime? DataFrom { get; set; }
+        public DateTime? DataTo { get; set; }
+        public VideoAttributes? VideoAttributes { get; set; }
+        public AudioAttributes? AudioAttributes { get; set; }
+        public MetadataAttributes? MetadataAttributes { get; set; }
+    }
+
+    /// <summary>
+    /// Video attributes of a track
+    /// </summary>
+    public class VideoAttributes
+    {
+        public int? Bitrate { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public float? Framerate { get; set; }
+        public string? Encoding { get; set; }
+    }
+
+    /// <summary>
+    /// Audio attributes of a track
+    /// </summary>
+    public class AudioAttributes
+    {
+        public int? Bitrate { get; set; }
+        public string? Encoding { get; set; }
+        public int? Samplerate { get; set; }
+    }
 }

@@ -388,7 +388,7 @@ public class OnvifMediaService : IMediaService
     {
         if (_useWsseInSoapBody)
         {
-            var wsseAuth = _authenticator as WsseAuthenticator;
+            var wsseAuth = _authenticator as IWsseAuthenticator;
             if (wsseAuth != null)
             {
                 return wsseAuth.GenerateWsseSecurityHeader(_credentials);

@@ -15,6 +15,9 @@ namespace SyraTra.Core
         {
             // Register authentication services
             services.AddTransient<IAuthenticator, WsseAuthenticator>();
+            services.AddTransient<WsseAuthenticator>();
+            services.AddTransient<BoschWsseAuthenticator>();
+            services.AddTransient<DirectSoapAuthenticator>();
             services.AddTransient<BasicAuthenticator>();
             services.AddTransient<DigestAuthenticator>();
             services.AddTransient<ImprovedDigestAuthenticator>();

@@ -1,0 +1,32 @@
+using SyraTra.Core.Models.PTZ;
+
+namespace SyraTra.Core.Tests;
+
+public class PtzTests : IClassFixture<StandInCamera>
+{
+    private readonly StandInCamera _camera;
+
+    public PtzTests(StandInCamera camera)
+    {
+        _camera = camera;
+    }
+
+    [Fact]
+    public async Task Moves_are_read_back_through_status_and_position()
+    {
+        var ptz = _camera.Ptz(null);
+
+        await ptz.AbsoluteMoveAsync("profile_1", new PtzPosition { Pan = 0.5f, Tilt = -0.25f, Zoom = 0.1f });
+        var position = await ptz.GetPositionAsync("profile_1");
+        Assert.Equal((0.5f, -0.25f, 0.1f), (position.Pan, position.Tilt, position.Zoom));
+
+        await ptz.RelativeMoveAsync("profile_1", new PtzVector { X = 0.25f, Y = 0.25f, Z = 0.5f });
+        position = await ptz.GetPositionAsync("profile_1");
+        Assert.Equal((0.75f, 0f, 0.6f), (position.Pan, position.Tilt, position.Zoom));
+
+        await ptz.ContinuousMoveAsync("profile_1", new PtzVector { X = 0.1f }, TimeSpan.FromSeconds(5));
+        Assert.True((await ptz.GetStatusAsync("profile_1")).IsMoving);
+        await ptz.StopAsync("profile_1");
+        Assert.False((await ptz.GetStatusAsync("profile_1")).IsMoving);
+    }
+}
