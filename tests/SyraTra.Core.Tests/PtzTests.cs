@@ -29,4 +29,25 @@ public class PtzTests : IClassFixture<StandInCamera>
         await ptz.StopAsync("profile_1");
         Assert.False((await ptz.GetStatusAsync("profile_1")).IsMoving);
     }
+
+    [Fact]
+    public async Task Presets_are_set_listed_gone_to_and_removed()
+    {
+        var ptz = _camera.Ptz(null);
+        await ptz.AbsoluteMoveAsync("profile_1", new PtzPosition { Pan = -0.5f, Tilt = 0.5f, Zoom = 0.5f });
+
+        var token = await ptz.SetPresetAsync("profile_1", "Gate");
+        var preset = Assert.Single(await ptz.GetPresetsAsync("profile_1"), p => p.Token == token);
+        Assert.Equal(("Gate", -0.5f, 0.5f, 0.5f), (preset.Name, preset.Position!.Pan, preset.Position.Tilt, preset.Position.Zoom));
+
+        await ptz.AbsoluteMoveAsync("profile_1", new PtzPosition());
+        await ptz.GotoPresetAsync("profile_1", token);
+        Assert.Equal(-0.5f, (await ptz.GetPositionAsync("profile_1")).Pan);
+
+        await ptz.RemovePresetAsync("profile_1", token);
+        Assert.DoesNotContain(await ptz.GetPresetsAsync("profile_1"), p => p.Token == token);
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => ptz.GotoPresetAsync("profile_1", token));
+        Assert.Contains("No preset", error.Message);
+        await Assert.ThrowsAsync<HttpRequestException>(() => ptz.AbsoluteMoveAsync("profile_1", new PtzPosition { Pan = 2 }));
+    }
 }
