@@ -43,7 +43,7 @@ public class WsseAuthenticator : IWsseAuthenticator
     /// Generates a wsse:Security header with a UsernameToken whose PasswordDigest is
     /// Base64(SHA1(nonce bytes + Created + Password)), with a fresh nonce and the UTC time
     /// </summary>
-    public string GenerateWsseSecurityHeader(OnvifCredentials credentials)
+    public virtual string GenerateWsseSecurityHeader(OnvifCredentials credentials)
     {
         var nonce = _security.GenerateNonce();
         var created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
@@ -72,34 +72,15 @@ public class WsseAuthenticator : IWsseAuthenticator
 /// <summary>
 /// Axis authenticator with the plainest UsernameToken: the user name and a PasswordText password, no timestamp
 /// </summary>
-public class SimplifiedAxisAuthenticator : IWsseAuthenticator
+public class SimplifiedAxisAuthenticator : WsseAuthenticator
 {
-    /// <summary>
-    /// Returns null: the credentials travel in the SOAP header
-    /// </summary>
-    public Task<AuthenticationHeaderValue?> GetAuthHeaderAsync(HttpRequestMessage request, OnvifCredentials credentials)
-    {
-        return Task.FromResult<AuthenticationHeaderValue?>(null);
-    }
-
-    /// <summary>
-    /// Puts the WS-Security header into each request of a WCF client
-    /// </summary>
-    public void ApplyAuthentication<TClient, TContract>(TClient client, OnvifCredentials credentials)
-        where TClient : ClientBase<TContract>
-        where TContract : class
-    {
-        client.Endpoint.EndpointBehaviors.Add(new MessageInspectorEndpointBehavior(
-            new WsseHeaderMessageInspector(() => GenerateWsseSecurityHeader(credentials))));
-    }
-
     /// <summary>
     /// Generates a wsse:Security header with the user name and a PasswordText password
     /// </summary>
-    public string GenerateWsseSecurityHeader(OnvifCredentials credentials)
+    public override string GenerateWsseSecurityHeader(OnvifCredentials credentials)
     {
-        return WsseAuthenticator.BuildSecurityHeader(credentials.Username,
-            new XElement(WsseAuthenticator.Wsse + "Password",
-                new XAttribute("Type", WsseAuthenticator.PasswordTextType), credentials.Password));
+        return BuildSecurityHeader(credentials.Username,
+            new XElement(Wsse + "Password",
+                new XAttribute("Type", PasswordTextType), credentials.Password));
     }
 }
