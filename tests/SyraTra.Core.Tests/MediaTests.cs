@@ -19,7 +19,7 @@ public class MediaTests : IClassFixture<StandInCamera>
     {
         var factory = new MediaServiceFactory(_camera.Http, NullLogger<MediaServiceFactory>.Instance);
 
-        var media = await factory.CreateMediaServiceAsync(_camera.Credentials(), _camera.Endpoint, new BasicAuthenticator());
+        var media = await factory.CreateMediaServiceAsync(_camera.Credentials(), _camera.Endpoint, new PhpCompatibleAuthenticator(NullLogger<PhpCompatibleAuthenticator>.Instance));
         var profiles = await media.GetMediaProfilesAsync();
 
         Assert.IsType<OnvifMediaService>(media);
@@ -63,7 +63,7 @@ public class MediaTests : IClassFixture<StandInCamera>
 
         var profile = await media.GetMediaProfileAsync("profile_2");
         Assert.Equal(("SubStream", "vs_1", "vec_2"), (profile.Name, profile.VideoSourceToken, profile.VideoEncoder!.Token));
-        Assert.Equal("rtsp://127.0.0.1:" + _camera.Device.Port + "/backchannel/profile_1", await new OnvifMediaService(_camera.Http, _camera.Credentials(), _camera.Endpoint, authenticator: new BasicAuthenticator()).GetBackchannelUri("profile_1"));
+        Assert.Equal("rtsp://127.0.0.1:" + _camera.Device.Port + "/backchannel/profile_1", await media.GetBackchannelUri("profile_1"));
 
         var encoder = await media.GetVideoEncoderConfigurationAsync("vec_2");
         encoder.Width = 1280;

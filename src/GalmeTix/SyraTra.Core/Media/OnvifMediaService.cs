@@ -37,7 +37,8 @@ public class OnvifMediaService : IMediaService
                              _authenticator is AxisWsseAuthenticator ||
                              _authenticator is BoschWsseAuthenticator ||
                              _authenticator is SimplifiedAxisAuthenticator ||
-                             _authenticator is CorrectAxisAuthenticator;
+                             _authenticator is CorrectAxisAuthenticator ||
+                             _authenticator is PhpCompatibleAuthenticator;
                              
         _logger?.LogInformation($"MediaService using {_authenticator.GetType().Name}, WSSE in body: {_useWsseInSoapBody}");
     }
@@ -544,7 +545,9 @@ public class OnvifMediaService : IMediaService
             <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                           xmlns:trt='http://www.onvif.org/ver10/media/wsdl'
                           xmlns:tt='http://www.onvif.org/ver10/schema'>
+                <soap:Header>
                 {wsseHeader}
+                </soap:Header>
                 <soap:Body>
                     <trt:GetStreamUri>
                         <trt:StreamSetup>
@@ -567,7 +570,9 @@ public class OnvifMediaService : IMediaService
             <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
                           xmlns:trt='http://www.onvif.org/ver10/media/wsdl'
                           xmlns:tt='http://www.onvif.org/ver10/schema'>
+                <soap:Header>
                 {wsseHeader}
+                </soap:Header>
                 <soap:Body>
                     <trt:GetAudioDecoderConfigurationOptions>
                         <trt:ProfileToken>{profileToken}</trt:ProfileToken>
