@@ -174,7 +174,7 @@ public sealed partial class OnvifDevice : IDisposable
         // ONVIF lets anyone read the clock before authenticating
         if (operation?.Name != Tds + "GetSystemDateAndTime")
         {
-            var token = envelope?.Element(soap + "Header")?.Descendants(Wsse + "UsernameToken").FirstOrDefault();
+            var token = envelope?.Element(soap + "Header")?.Elements(Wsse + "Security").Elements(Wsse + "UsernameToken").FirstOrDefault();
             if (token != null && !IsValidUsernameToken(token))
             {
                 await WriteEnvelopeAsync(context, soap, 401, Fault(soap, "Sender", "The security token could not be authenticated"));

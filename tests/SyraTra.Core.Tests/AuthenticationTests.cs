@@ -64,6 +64,21 @@ public class AuthenticationTests : IClassFixture<StandInCamera>
         Assert.Null(simple.Element(Wsu + "Created"));
     }
 
+    [Fact]
+    public async Task Bosch_headers_are_dated_by_the_camera_clock_moving_on()
+    {
+        var bosch = new BoschWsseAuthenticator();
+        bosch.SetCameraTime(new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+        string Created() => XElement.Parse(bosch.GenerateWsseSecurityHeader(_camera.Credentials())).Descendants(Wsu + "Created").Single().Value;
+
+        var first = Created();
+        await Task.Delay(50);
+        var second = Created();
+
+        Assert.StartsWith("2020-01-01T00:00:0", first);
+        Assert.True(string.CompareOrdinal(second, first) > 0, $"{second} is not after {first}");
+    }
+
     public static TheoryData<string> Authenticators => new()
     {
         "Wsse", "SimplifiedAxis", "AxisWsse", "CorrectAxis", "BoschWsse", "PhpCompatible", "Basic", "DirectSoap", "Digest", "ImprovedDigest"

@@ -32,7 +32,7 @@ public class SoapClientTests : IClassFixture<StandInCamera>
         _camera = camera;
     }
 
-    public static TheoryData<string> Authenticators => new() { "Basic", "Digest", "ExactMatchAxis" };
+    public static TheoryData<string> Authenticators => new() { "Basic", "Digest", "ExactMatchAxis", "AxisWsse", "PhpCompatible", "BoschWsse" };
 
     [Theory]
     [MemberData(nameof(Authenticators))]
@@ -42,6 +42,9 @@ public class SoapClientTests : IClassFixture<StandInCamera>
         {
             "Basic" => new BasicAuthenticator(),
             "Digest" => new DigestAuthenticator(_camera.Http),
+            "AxisWsse" => new AxisWsseAuthenticator(),
+            "PhpCompatible" => new PhpCompatibleAuthenticator(NullLogger<PhpCompatibleAuthenticator>.Instance),
+            "BoschWsse" => new BoschWsseAuthenticator(),
             _ => new ExactMatchAxisAuthenticator()
         };
         var soapClient = new OnvifSoapClient(NullLogger<OnvifSoapClient>.Instance, authenticator, TimeSpan.FromSeconds(10), 1, TimeSpan.FromMilliseconds(10));
@@ -56,11 +59,17 @@ public class SoapClientTests : IClassFixture<StandInCamera>
     private async Task<string> GetStatusAsync(OnvifSoapClient soapClient, Models.Authentication.OnvifCredentials credentials)
     {
         var client = soapClient.CreateClient<RawOnvifClient, IRawOnvifContract>(_camera.Endpoint, credentials);
-        return await soapClient.ExecuteAsync<RawOnvifClient, IRawOnvifContract, string>(client, async contract =>
+        IRawOnvifContract? channel = null;
+        var body = await soapClient.ExecuteAsync<RawOnvifClient, IRawOnvifContract, string>(client, async contract =>
         {
+            channel = contract;
             var request = XElement.Parse("<GetStatus xmlns='http://www.onvif.org/ver20/ptz/wsdl'><ProfileToken>profile_1</ProfileToken></GetStatus>");
-            var reply = await contract.InvokeAsync(Message.CreateMessage(MessageVersion.Soap11, "http://www.onvif.org/ver20/ptz/wsdl/GetStatus", request.CreateReader()));
+            var reply = await contract.InvokeAsync(Message.CreateMessage(client.Endpoint.Binding.MessageVersion, "http://www.onvif.org/ver20/ptz/wsdl/GetStatus", request.CreateReader()));
+            // the credentials ask for SOAP 1.2 by default, and the camera answers in the version it was asked in
+            Assert.Equal(EnvelopeVersion.Soap12, reply.Version.Envelope);
             return reply.GetReaderAtBodyContents().ReadOuterXml();
         }, "GetStatus");
+        Assert.Equal(CommunicationState.Closed, ((ICommunicationObject)channel!).State);
+        return body;
     }
 }

@@ -118,7 +118,7 @@ internal class AxisWsseMessageInspector : IClientMessageInspector
         var header = MessageHeader.CreateHeader(
             "Security", 
             "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", 
-            doc.DocumentElement!, 
+            doc.DocumentElement!.ChildNodes.Cast<XmlNode>().ToArray(), 
             true);
 
         // Add the header to the request

@@ -15,6 +15,7 @@ public class BoschWsseAuthenticator : IWsseAuthenticator
 {
     private readonly ILogger<BoschWsseAuthenticator>? _logger;
     private DateTime? _cameraTime;
+    private DateTime _cameraTimeSetAt;
 
     public BoschWsseAuthenticator()
     {
@@ -34,12 +35,13 @@ public class BoschWsseAuthenticator : IWsseAuthenticator
         where TClient : ClientBase<TContract>
         where TContract : class
     {
-        client.Endpoint.EndpointBehaviors.Add(new BoschWsseEndpointBehavior(credentials, _cameraTime, _logger));
+        client.Endpoint.EndpointBehaviors.Add(new BoschWsseEndpointBehavior(credentials, _cameraTime + (DateTime.UtcNow - _cameraTimeSetAt), _logger));
     }
     
     public void SetCameraTime(DateTime cameraTime)
     {
         _cameraTime = cameraTime;
+        _cameraTimeSetAt = DateTime.UtcNow;
         _logger?.LogDebug("Camera time set to {Time}", cameraTime);
     }
 
@@ -56,7 +58,7 @@ public class BoschWsseAuthenticator : IWsseAuthenticator
     {
         // Use provided time, or camera time if available, otherwise use UTC now
         var timestamp = overrideTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
-            ?? _cameraTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
+            ?? (_cameraTime + (DateTime.UtcNow - _cameraTimeSetAt))?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
             ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         
         // Generate a random nonce

@@ -41,7 +41,7 @@ namespace SyraTra.Core.Authentication
             try
             {
                 // Generate WSSE header with timestamp
-                var wsseHeader = _authenticator.GenerateWsseSecurityHeader(_credentials, _cameraTime);
+                var wsseHeader = _authenticator.GenerateWsseSecurityHeader(_credentials);
                 
                 // Parse the WSSE header as XML
                 var doc = new XmlDocument();
@@ -50,7 +50,7 @@ namespace SyraTra.Core.Authentication
                 // Create a message header from the WSSE XML
                 var header = MessageHeader.CreateHeader("Security", 
                     "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", 
-                    doc.DocumentElement!, 
+                    doc.DocumentElement!.ChildNodes.Cast<XmlNode>().ToArray(), 
                     true); // mustUnderstand = true
                 
                 // Add the header to the SOAP message

@@ -54,7 +54,7 @@ internal class WsseHeaderMessageInspector : IClientMessageInspector
         request.Headers.Add(MessageHeader.CreateHeader(
             "Security",
             "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd",
-            doc.DocumentElement!,
+            doc.DocumentElement!.ChildNodes.Cast<XmlNode>().ToArray(),
             true));
         return null;
     }

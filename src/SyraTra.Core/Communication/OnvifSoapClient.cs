@@ -185,7 +185,7 @@ public class OnvifSoapClient
     private Binding CreateBinding(OnvifSoapVersion soapVersion)
     {
         // Create a basic HTTP binding
-        var binding = new BasicHttpBinding();
+        var binding = new SoapVersionBasicHttpBinding();
         
         // Set common properties
         binding.MaxBufferSize = 6553600; // Increase to 6.5MB for large responses
@@ -196,15 +196,30 @@ public class OnvifSoapClient
         binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Digest;
         
         // Configure message version based on SOAP version
-        var messageEncodingBindingElement = binding.CreateBindingElements().Find<TextMessageEncodingBindingElement>();
-        if (messageEncodingBindingElement != null)
-        {
-            messageEncodingBindingElement.MessageVersion = soapVersion == OnvifSoapVersion.Soap11 
+        binding.SoapMessageVersion = soapVersion == OnvifSoapVersion.Soap11 
                 ? MessageVersion.Soap11 
                 : MessageVersion.Soap12WSAddressing10;
-        }
         
         return binding;
+    }
+
+    /// <summary>
+    /// Basic HTTP binding whose text encoder speaks the chosen SOAP message version; the authenticators still configure it as a BasicHttpBinding
+    /// </summary>
+    private class SoapVersionBasicHttpBinding : BasicHttpBinding
+    {
+        public MessageVersion SoapMessageVersion { get; set; } = MessageVersion.Soap11;
+
+        public override BindingElementCollection CreateBindingElements()
+        {
+            var bindingElements = base.CreateBindingElements();
+            var messageEncodingBindingElement = bindingElements.Find<TextMessageEncodingBindingElement>();
+            if (messageEncodingBindingElement != null)
+            {
+                messageEncodingBindingElement.MessageVersion = SoapMessageVersion;
+            }
+            return bindingElements;
+        }
     }
     
     /// <summary>
@@ -254,8 +269,24 @@ public class OnvifSoapClient
             {
                 // Timeout is already set at client level via binding configuration
                 
-                // Execute the operation
-                return await operation((TContract)client.ChannelFactory.CreateChannel());
+                // Execute the operation on a channel of its own, released once it is done
+                var channel = client.ChannelFactory.CreateChannel();
+                try
+                {
+                    return await operation(channel);
+                }
+                finally
+                {
+                    var communication = (ICommunicationObject)channel;
+                    if (communication.State == CommunicationState.Faulted)
+                    {
+                        communication.Abort();
+                    }
+                    else
+                    {
+                        communication.Close();
+                    }
+                }
             }, context);
         }
         catch (CommunicationException ex)
