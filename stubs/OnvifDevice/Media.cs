@@ -26,7 +26,7 @@ public sealed partial class OnvifDevice
 
     private readonly List<Profile> _profiles = new()
     {
-        new("profile_1", "MainStream", new VideoEncoder { Token = "vec_1", Name = "MainEncoder", Width = 1920, Height = 1080, Quality = 5, FrameRate = 25, Bitrate = 4096 }, true, true),
+        new("profile_1", "MainStream", new VideoEncoder { Token = "vec_1", Name = "MainEncoder", Width = 1920, Height = 1080, Quality = 4.5f, FrameRate = 25, Bitrate = 4096 }, true, true),
         new("profile_2", "SubStream", new VideoEncoder { Token = "vec_2", Name = "SubEncoder", Width = 640, Height = 360, Quality = 3, FrameRate = 15, Bitrate = 512 }, false, false)
     };
 
@@ -37,33 +37,17 @@ public sealed partial class OnvifDevice
 
     private void RegisterMedia()
     {
-        foreach (var media in new[] { Trt, Tr2 })
-        {
-            OnMedia(media + "GetProfiles", _ => new XElement(media + "GetProfilesResponse",
-                _profiles.Select(p => ProfileElement(media == Trt ? Trt + "Profiles" : Tt + "Profile", p))));
-            OnMedia(media + "GetStreamUri", request =>
-            {
-                var profile = RequiredProfile(request);
-                var uri = $"rtsp://127.0.0.1:{Port}/stream/{profile.Token}?transport={request.Text("Protocol") ?? "RTSP"}";
-                return new XElement(media + "GetStreamUriResponse", new XElement(media + "MediaUri", new XElement(Tt + "Uri", uri)));
-            });
-            OnMedia(media + "GetSnapshotUri", request => new XElement(media + "GetSnapshotUriResponse",
-                new XElement(media + "MediaUri", new XElement(Tt + "Uri", $"{BaseUrl}/snapshot/{RequiredProfile(request).Token}.jpg"))));
-        }
+        // Media1 answers a URI as MediaUri/tt:Uri and takes StreamSetup/Transport/Protocol; Media2 answers tr2:Uri and takes tr2:Protocol
+        OnMedia(Trt + "GetProfiles", _ => new XElement(Trt + "GetProfilesResponse", _profiles.Select(p => ProfileElement(Trt + "Profiles", p))));
+        OnMedia(Tr2 + "GetProfiles", _ => new XElement(Tr2 + "GetProfilesResponse", _profiles.Select(Media2ProfileElement)));
+        OnMedia(Trt + "GetStreamUri", request => new XElement(Trt + "GetStreamUriResponse",
+            new XElement(Trt + "MediaUri", new XElement(Tt + "Uri", StreamUri(request, request.Operation.Element(Trt + "StreamSetup")?.Element(Tt + "Transport")?.Element(Tt + "Protocol"), "UDP", "TCP", "RTSP", "HTTP")))));
+        OnMedia(Tr2 + "GetStreamUri", request => new XElement(Tr2 + "GetStreamUriResponse",
+            new XElement(Tr2 + "Uri", StreamUri(request, request.Operation.Element(Tr2 + "Protocol"), "RtspUnicast", "RtspMulticast", "RTSP", "RtspOverHttp"))));
+        OnMedia(Trt + "GetSnapshotUri", request => new XElement(Trt + "GetSnapshotUriResponse", new XElement(Trt + "MediaUri", new XElement(Tt + "Uri", SnapshotUri(request)))));
+        OnMedia(Tr2 + "GetSnapshotUri", request => new XElement(Tr2 + "GetSnapshotUriResponse", new XElement(Tr2 + "Uri", SnapshotUri(request))));
 
         OnMedia(Trt + "GetProfile", request => new XElement(Trt + "GetProfileResponse", ProfileElement(Trt + "Profile", RequiredProfile(request))));
-        OnMedia(Trt + "GetAudioDecoderConfigurationOptions", request =>
-        {
-            var profile = RequiredProfile(request);
-            if (!profile.HasAudio)
-            {
-                throw new DeviceFault($"Profile {profile.Token} has no audio backchannel");
-            }
-            return new XElement(Trt + "GetAudioDecoderConfigurationOptionsResponse",
-                new XElement(Trt + "Options",
-                    new XElement(Tt + "G711DecOptions", new XElement(Tt + "Bitrate", new XElement(Tt + "Items", 64))),
-                    new XElement(Tt + "Uri", $"rtsp://127.0.0.1:{Port}/backchannel/{profile.Token}")));
-        });
         OnMedia(Trt + "GetVideoEncoderConfiguration", request =>
         {
             lock (_state)
@@ -103,6 +87,14 @@ public sealed partial class OnvifDevice
             : handler(request));
     }
 
+    /// <summary>The profile's RTSP address for a transport protocol the service knows; the backchannel shares it</summary>
+    private string StreamUri(SoapRequest request, XElement? protocol, params string[] protocols) =>
+        protocols.Contains(protocol?.Value.Trim())
+            ? $"rtsp://127.0.0.1:{Port}/stream/{RequiredProfile(request).Token}?transport={protocol!.Value.Trim()}"
+            : throw new DeviceFault($"Transport protocol '{protocol?.Value.Trim()}' is not supported");
+
+    private string SnapshotUri(SoapRequest request) => $"{BaseUrl}/snapshot/{RequiredProfile(request).Token}.jpg";
+
     private VideoEncoder RequiredEncoder(string token) =>
         _profiles.Select(p => p.Encoder).FirstOrDefault(e => e.Token == token) ?? throw new DeviceFault($"No video encoder configuration {token}");
 
@@ -114,12 +106,7 @@ public sealed partial class OnvifDevice
                 new XAttribute("token", profile.Token),
                 new XAttribute("fixed", "true"),
                 new XElement(Tt + "Name", profile.Name),
-                new XElement(Tt + "VideoSourceConfiguration",
-                    new XAttribute("token", "vsc_1"),
-                    new XAttribute("UseCount", _profiles.Count),
-                    new XElement(Tt + "Name", "VideoSourceConfig"),
-                    new XElement(Tt + "SourceToken", VideoSourceToken),
-                    new XElement(Tt + "Bounds", new XAttribute("x", 0), new XAttribute("y", 0), new XAttribute("width", 1920), new XAttribute("height", 1080))),
+                VideoSourceElement(Tt + "VideoSourceConfiguration"),
                 EncoderElement(Tt + "VideoEncoderConfiguration", profile.Encoder),
                 profile.HasPtz
                     ? new XElement(Tt + "PTZConfiguration", new XAttribute("token", "ptz_1"), new XElement(Tt + "Name", "PTZConfig"), new XElement(Tt + "NodeToken", "ptz_node_1"))
@@ -136,6 +123,27 @@ public sealed partial class OnvifDevice
                     : null);
         }
     }
+
+    /// <summary>A Media2 profile: its name and configurations in the Media2 namespace, their content in the schema's</summary>
+    private XElement Media2ProfileElement(Profile profile)
+    {
+        lock (_state)
+        {
+            return new XElement(Tr2 + "Profiles",
+                new XAttribute("token", profile.Token),
+                new XAttribute("fixed", "true"),
+                new XElement(Tr2 + "Name", profile.Name),
+                new XElement(Tr2 + "Configurations", VideoSourceElement(Tr2 + "VideoSource"), EncoderElement(Tr2 + "VideoEncoder", profile.Encoder)));
+        }
+    }
+
+    private XElement VideoSourceElement(XName name) =>
+        new(name,
+            new XAttribute("token", "vsc_1"),
+            new XAttribute("UseCount", _profiles.Count),
+            new XElement(Tt + "Name", "VideoSourceConfig"),
+            new XElement(Tt + "SourceToken", VideoSourceToken),
+            new XElement(Tt + "Bounds", new XAttribute("x", 0), new XAttribute("y", 0), new XAttribute("width", 1920), new XAttribute("height", 1080)));
 
     private static XElement EncoderElement(XName name, VideoEncoder encoder)
     {

@@ -199,12 +199,7 @@ public class OnvifMedia2Service : IMediaService
     xmlns:tt=""http://www.onvif.org/ver10/schema"">
     <soap:Body>
         <ns1:GetStreamUri>
-            <ns1:StreamSetup>
-                <tt:Stream>RTP-Unicast</tt:Stream>
-                <tt:Transport>
-                    <tt:Protocol>RTSP</tt:Protocol>
-                </tt:Transport>
-            </ns1:StreamSetup>
+            <ns1:Protocol>RTSP</ns1:Protocol>
             <ns1:ProfileToken>{profileToken}</ns1:ProfileToken>
         </ns1:GetStreamUri>
     </soap:Body>
@@ -229,10 +224,10 @@ public class OnvifMedia2Service : IMediaService
     private string ParseUri(string soapResponse)
     {
         var doc = XDocument.Parse(soapResponse);
-        var tns = (XNamespace)"http://www.onvif.org/ver10/schema";
+        var tns = (XNamespace)"http://www.onvif.org/ver20/media/wsdl";
         
-        // Namespace is typically http://www.onvif.org/ver10/schema for Uri element
-        // GetStreamUriResponse -> MediaUri -> Uri
+        // Namespace is http://www.onvif.org/ver20/media/wsdl for the Uri element
+        // GetStreamUriResponse -> Uri
         
         var uri = doc.Descendants(tns + "Uri").FirstOrDefault()?.Value;
         if (string.IsNullOrEmpty(uri))
@@ -248,20 +243,21 @@ public class OnvifMedia2Service : IMediaService
         var profiles = new List<MediaProfile>();
         var doc = XDocument.Parse(soapResponse);
         var tt = (XNamespace)"http://www.onvif.org/ver10/schema";
+        var tr2 = (XNamespace)"http://www.onvif.org/ver20/media/wsdl";
         
         // Profiles are in GetProfilesResponse -> Profiles
-        var profileElements = doc.Descendants(tt + "Profile");
+        var profileElements = doc.Descendants(tr2 + "Profiles");
 
         foreach (var profile in profileElements)
         {
             var profileModel = new MediaProfile
             {
                 Token = profile.Attribute("token")?.Value ?? string.Empty,
-                Name = profile.Element(tt + "Name")?.Value ?? string.Empty,
+                Name = profile.Element(tr2 + "Name")?.Value ?? string.Empty,
                 Fixed = bool.Parse(profile.Attribute("fixed")?.Value ?? "false")
             };
 
-            var videoSource = profile.Element(tt + "VideoSourceConfiguration");
+            var videoSource = profile.Element(tr2 + "Configurations")?.Element(tr2 + "VideoSource");
             if (videoSource != null)
             {
                 var bounds = videoSource.Element(tt + "Bounds");
@@ -281,7 +277,7 @@ public class OnvifMedia2Service : IMediaService
                 };
             }
 
-            var videoEncoder = profile.Element(tt + "VideoEncoderConfiguration");
+            var videoEncoder = profile.Element(tr2 + "Configurations")?.Element(tr2 + "VideoEncoder");
             if (videoEncoder != null)
             {
                  profileModel.VideoEncoder = new VideoEncoderConfiguration
@@ -291,7 +287,7 @@ public class OnvifMedia2Service : IMediaService
                     Encoding = videoEncoder.Element(tt + "Encoding")?.Value ?? string.Empty,
                     Width = int.Parse(videoEncoder.Element(tt + "Resolution")?.Element(tt + "Width")?.Value ?? "0"),
                     Height = int.Parse(videoEncoder.Element(tt + "Resolution")?.Element(tt + "Height")?.Value ?? "0"),
-                    Quality = int.Parse(videoEncoder.Element(tt + "Quality")?.Value ?? "0"),
+                    Quality = float.Parse(videoEncoder.Element(tt + "Quality")?.Value ?? "0", System.Globalization.CultureInfo.InvariantCulture),
                     FrameRate = int.Parse(videoEncoder.Element(tt + "RateControl")?.Element(tt + "FrameRateLimit")?.Value ?? "0"),
                     Bitrate = int.Parse(videoEncoder.Element(tt + "RateControl")?.Element(tt + "BitrateLimit")?.Value ?? "0")
                 };

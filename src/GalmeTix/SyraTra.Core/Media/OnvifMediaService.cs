@@ -553,7 +553,7 @@ public class OnvifMediaService : IMediaService
                         <trt:StreamSetup>
                             <tt:Stream>RTP-Unicast</tt:Stream>
                             <tt:Transport>
-                                <tt:Protocol>RTP</tt:Protocol>
+                                <tt:Protocol>UDP</tt:Protocol>
                             </tt:Transport>
                         </trt:StreamSetup>
                         <trt:ProfileToken>{profileToken}</trt:ProfileToken>
@@ -574,9 +574,15 @@ public class OnvifMediaService : IMediaService
                 {wsseHeader}
                 </soap:Header>
                 <soap:Body>
-                    <trt:GetAudioDecoderConfigurationOptions>
+                    <trt:GetStreamUri>
+                        <trt:StreamSetup>
+                            <tt:Stream>RTP-Unicast</tt:Stream>
+                            <tt:Transport>
+                                <tt:Protocol>RTSP</tt:Protocol>
+                            </tt:Transport>
+                        </trt:StreamSetup>
                         <trt:ProfileToken>{profileToken}</trt:ProfileToken>
-                    </trt:GetAudioDecoderConfigurationOptions>
+                    </trt:GetStreamUri>
                 </soap:Body>
             </soap:Envelope>";
     }
@@ -590,7 +596,7 @@ public class OnvifMediaService : IMediaService
         if (string.IsNullOrEmpty(uri))
         {
             _logger?.LogError("Could not find Uri element in response");
-            return null;
+            return string.Empty;
         }
 
         return uri;
