@@ -13,6 +13,7 @@ public sealed partial class OnvifDevice
 
     private float _pan, _tilt, _zoom;
     private bool _moving;
+    private DateTime? _movingUntil;
     private int _presetCount;
     private readonly Dictionary<string, (string Name, float Pan, float Tilt, float Zoom)> _presets = new();
 
@@ -45,6 +46,7 @@ public sealed partial class OnvifDevice
             lock (_state)
             {
                 _moving = pan != 0 || tilt != 0 || zoom != 0;
+                _movingUntil = request.Operation.Element(Tptz + "Timeout") is { } timeout ? DateTime.UtcNow + XmlConvert.ToTimeSpan(timeout.Value.Trim()) : null;
             }
             return new XElement(Tptz + "ContinuousMoveResponse");
         });
@@ -62,12 +64,13 @@ public sealed partial class OnvifDevice
             PtzProfile(request);
             lock (_state)
             {
-                var moveStatus = _moving ? "MOVING" : "IDLE";
+                // a continuous move stops by itself once its timeout has passed
+                var moveStatus = _moving && (_movingUntil == null || DateTime.UtcNow < _movingUntil) ? "MOVING" : "IDLE";
                 return new XElement(Tptz + "GetStatusResponse",
                     new XElement(Tptz + "PTZStatus",
-                        PositionElement(Tptz + "Position", _pan, _tilt, _zoom),
-                        new XElement(Tptz + "MoveStatus", new XElement(Tptz + "PanTilt", moveStatus), new XElement(Tptz + "Zoom", moveStatus)),
-                        new XElement(Tptz + "UtcTime", Time(DateTime.UtcNow))));
+                        PositionElement(Tt + "Position", _pan, _tilt, _zoom),
+                        new XElement(Tt + "MoveStatus", new XElement(Tt + "PanTilt", moveStatus), new XElement(Tt + "Zoom", moveStatus)),
+                        new XElement(Tt + "UtcTime", Time(DateTime.UtcNow))));
             }
         });
         On(Tptz + "SetPreset", request =>
@@ -87,8 +90,8 @@ public sealed partial class OnvifDevice
             {
                 return new XElement(Tptz + "GetPresetsResponse", _presets.Select(p =>
                     new XElement(Tptz + "Preset", new XAttribute("token", p.Key),
-                        new XElement(Tptz + "Name", p.Value.Name),
-                        PositionElement(Tptz + "PTZPosition", p.Value.Pan, p.Value.Tilt, p.Value.Zoom))));
+                        new XElement(Tt + "Name", p.Value.Name),
+                        PositionElement(Tt + "PTZPosition", p.Value.Pan, p.Value.Tilt, p.Value.Zoom))));
             }
         });
         On(Tptz + "GotoPreset", request =>
@@ -162,7 +165,7 @@ public sealed partial class OnvifDevice
             lock (_state)
             {
                 return new XElement(Timg + "GetImagingSettingsResponse",
-                    new XElement(Tt + "ImagingSettings20",
+                    new XElement(Timg + "ImagingSettings",
                         _imaging.Select(setting => new XElement(Tt + setting.Key, XmlConvert.ToString(setting.Value))),
                         new XElement(Tt + "Focus", new XElement(Tt + "AutoFocusMode", _focusMode), new XElement(Tt + "DefaultSpeed", 1))));
             }
@@ -172,13 +175,14 @@ public sealed partial class OnvifDevice
             RequiredVideoSource(request);
             return new XElement(Timg + "GetOptionsResponse",
                 new XElement(Timg + "ImagingOptions", _imaging.Keys.Select(name =>
-                    new XElement(Tt + name, new XElement(Tt + "Range", new XElement(Tt + "Min", 0), new XElement(Tt + "Max", 100))))));
+                    new XElement(Tt + name, new XElement(Tt + "Min", 0), new XElement(Tt + "Max", 100)))));
         });
         On(Timg + "SetImagingSettings", request =>
         {
             RequiredVideoSource(request);
+            var settings = new SoapRequest(request.Operation.Element(Timg + "ImagingSettings") ?? throw new DeviceFault("ImagingSettings is missing"), null);
             var changes = _imaging.Keys
-                .Select(name => (Name: name, Text: request.Text(name)))
+                .Select(name => (Name: name, Text: settings.Text(name)))
                 .Where(change => change.Text != null)
                 .Select(change => (change.Name, Value: float.Parse(change.Text!, CultureInfo.InvariantCulture)))
                 .ToList();
@@ -189,7 +193,7 @@ public sealed partial class OnvifDevice
             lock (_state)
             {
                 changes.ForEach(change => _imaging[change.Name] = change.Value);
-                _focusMode = request.Text("AutoFocusMode") ?? _focusMode;
+                _focusMode = settings.Text("AutoFocusMode") ?? _focusMode;
                 Raise("tns1:VideoSource/ImagingSettings", "Changed", new[] { ("VideoSourceToken", VideoSourceToken) },
                     changes.Select(change => (change.Name, XmlConvert.ToString(change.Value))).ToArray());
             }
@@ -199,9 +203,10 @@ public sealed partial class OnvifDevice
 
     private static void RequiredVideoSource(SoapRequest request)
     {
-        if (request.Required("VideoSourceToken") != VideoSourceToken)
+        var token = request.Operation.Element(Timg + "VideoSourceToken")?.Value.Trim();
+        if (token != VideoSourceToken)
         {
-            throw new DeviceFault($"No video source {request.Text("VideoSourceToken")}");
+            throw new DeviceFault($"No video source {token}");
         }
     }
 }

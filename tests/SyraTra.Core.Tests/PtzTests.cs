@@ -24,6 +24,11 @@ public class PtzTests : IClassFixture<StandInCamera>
         position = await ptz.GetPositionAsync("profile_1");
         Assert.Equal((0.75f, 0f, 0.6f), (position.Pan, position.Tilt, position.Zoom));
 
+        await ptz.ContinuousMoveAsync("profile_1", new PtzVector { X = 0.1f }, TimeSpan.FromSeconds(1));
+        Assert.True((await ptz.GetStatusAsync("profile_1")).IsMoving);
+        await Task.Delay(1500);
+        Assert.False((await ptz.GetStatusAsync("profile_1")).IsMoving);
+
         await ptz.ContinuousMoveAsync("profile_1", new PtzVector { X = 0.1f }, TimeSpan.FromSeconds(5));
         Assert.True((await ptz.GetStatusAsync("profile_1")).IsMoving);
         await ptz.StopAsync("profile_1");
@@ -40,9 +45,13 @@ public class PtzTests : IClassFixture<StandInCamera>
         var preset = Assert.Single(await ptz.GetPresetsAsync("profile_1"), p => p.Token == token);
         Assert.Equal(("Gate", -0.5f, 0.5f, 0.5f), (preset.Name, preset.Position!.Pan, preset.Position.Tilt, preset.Position.Zoom));
 
+        await ptz.AbsoluteMoveAsync("profile_1", new PtzPosition { Pan = -0.25f });
+        Assert.Equal(token, await ptz.SetPresetAsync("profile_1", "Gate", token));
+        Assert.Equal(-0.25f, Assert.Single(await ptz.GetPresetsAsync("profile_1"), p => p.Name == "Gate").Position!.Pan);
+
         await ptz.AbsoluteMoveAsync("profile_1", new PtzPosition());
         await ptz.GotoPresetAsync("profile_1", token);
-        Assert.Equal(-0.5f, (await ptz.GetPositionAsync("profile_1")).Pan);
+        Assert.Equal(-0.25f, (await ptz.GetPositionAsync("profile_1")).Pan);
 
         await ptz.RemovePresetAsync("profile_1", token);
         Assert.DoesNotContain(await ptz.GetPresetsAsync("profile_1"), p => p.Token == token);

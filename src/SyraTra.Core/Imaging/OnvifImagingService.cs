@@ -91,7 +91,7 @@ public class OnvifImagingService : IImagingService
                xmlns:tt=""http://www.onvif.org/ver10/schema"">
   <soap:Body>
     <tim:GetImagingSettings>
-      <VideoSourceToken>{videoSourceToken}</VideoSourceToken>
+      <tim:VideoSourceToken>{videoSourceToken}</tim:VideoSourceToken>
     </tim:GetImagingSettings>
   </soap:Body>
 </soap:Envelope>";
@@ -105,15 +105,15 @@ public class OnvifImagingService : IImagingService
                xmlns:tt=""http://www.onvif.org/ver10/schema"">
   <soap:Body>
     <tim:SetImagingSettings>
-      <VideoSourceToken>{videoSourceToken}</VideoSourceToken>
-      <ImagingSettings>
+      <tim:VideoSourceToken>{videoSourceToken}</tim:VideoSourceToken>
+      <tim:ImagingSettings>
         {(settings.Brightness.HasValue ? $@"<tt:Brightness>{settings.Brightness.Value.ToString(CultureInfo.InvariantCulture)}</tt:Brightness>" : "")}
         {(settings.Contrast.HasValue ? $@"<tt:Contrast>{settings.Contrast.Value.ToString(CultureInfo.InvariantCulture)}</tt:Contrast>" : "")}
         {(settings.ColorSaturation.HasValue ? $@"<tt:ColorSaturation>{settings.ColorSaturation.Value.ToString(CultureInfo.InvariantCulture)}</tt:ColorSaturation>" : "")}
         {(settings.Sharpness.HasValue ? $@"<tt:Sharpness>{settings.Sharpness.Value.ToString(CultureInfo.InvariantCulture)}</tt:Sharpness>" : "")}
         {(settings.Focus != null ? $@"<tt:Focus><tt:AutoFocusMode>{settings.Focus.AutoFocusMode}</tt:AutoFocusMode>{(settings.Focus.DefaultSpeed.HasValue ? $@"<tt:DefaultSpeed>{settings.Focus.DefaultSpeed.Value.ToString(CultureInfo.InvariantCulture)}</tt:DefaultSpeed>" : "")}</tt:Focus>" : "")}
-      </ImagingSettings>
-      <ForcePersistence>true</ForcePersistence>
+      </tim:ImagingSettings>
+      <tim:ForcePersistence>true</tim:ForcePersistence>
     </tim:SetImagingSettings>
   </soap:Body>
 </soap:Envelope>";
@@ -127,7 +127,7 @@ public class OnvifImagingService : IImagingService
                xmlns:tt=""http://www.onvif.org/ver10/schema"">
   <soap:Body>
     <tim:GetOptions>
-      <VideoSourceToken>{videoSourceToken}</VideoSourceToken>
+      <tim:VideoSourceToken>{videoSourceToken}</tim:VideoSourceToken>
     </tim:GetOptions>
   </soap:Body>
 </soap:Envelope>";
@@ -137,7 +137,8 @@ public class OnvifImagingService : IImagingService
     {
         var doc = XDocument.Parse(soapResponse);
         XNamespace tt = "http://www.onvif.org/ver10/schema";
-        var imagingSettings20 = doc.Descendants(tt + "ImagingSettings20").FirstOrDefault();
+        XNamespace tim = "http://www.onvif.org/ver20/imaging/wsdl";
+        var imagingSettings20 = doc.Descendants(tim + "ImagingSettings").FirstOrDefault();
 
         if (imagingSettings20 == null)
             throw new Exception("ImagingSettings not found in response.");
@@ -172,10 +173,10 @@ public class OnvifImagingService : IImagingService
         if (optionsElement == null)
             throw new Exception("ImagingOptions data not found");
 
-        var brightnessRange = optionsElement.Element(tt + "Brightness")?.Element(tt + "Range");
-        var contrastRange = optionsElement.Element(tt + "Contrast")?.Element(tt + "Range");
-        var colorRange = optionsElement.Element(tt + "ColorSaturation")?.Element(tt + "Range");
-        var sharpnessRange = optionsElement.Element(tt + "Sharpness")?.Element(tt + "Range");
+        var brightnessRange = optionsElement.Element(tt + "Brightness");
+        var contrastRange = optionsElement.Element(tt + "Contrast");
+        var colorRange = optionsElement.Element(tt + "ColorSaturation");
+        var sharpnessRange = optionsElement.Element(tt + "Sharpness");
 
         return new ImagingOptions
         {

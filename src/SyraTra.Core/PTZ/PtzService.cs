@@ -51,8 +51,8 @@ public class PtzService : IPtzService
                 .Select(element => new PtzPreset
                 {
                     Token = element.Attribute("token")?.Value ?? string.Empty,
-                    Name = element.Element(_ptzNs + "Name")?.Value ?? string.Empty,
-                    Position = ParsePosition(element.Element(_ptzNs + "PTZPosition"))
+                    Name = element.Element(_tt + "Name")?.Value ?? string.Empty,
+                    Position = ParsePosition(element.Element(_tt + "PTZPosition"))
                 })
                 .ToList();
             
@@ -91,7 +91,7 @@ public class PtzService : IPtzService
         }
     }
 
-    public async Task<string> CreatePresetAsync(string profileToken, string presetName)
+    public async Task<string> CreatePresetAsync(string profileToken, string presetName, string? presetToken = null)
     {
         _logger.LogDebug("Creating PTZ preset with name {PresetName} for profile {ProfileToken}", presetName, profileToken);
         
@@ -102,7 +102,8 @@ public class PtzService : IPtzService
             new XElement(_soapNs + "Body",
                 new XElement(_ptzNs + "SetPreset",
                     new XElement(_ptzNs + "ProfileToken", profileToken),
-                    new XElement(_ptzNs + "PresetName", presetName))));
+                    new XElement(_ptzNs + "PresetName", presetName),
+                    presetToken != null ? new XElement(_ptzNs + "PresetToken", presetToken) : null)));
 
         try
         {
@@ -213,7 +214,7 @@ public class PtzService : IPtzService
         }
     }
 
-    public async Task ContinuousMoveAsync(string profileToken, PtzVector velocity)
+    public async Task ContinuousMoveAsync(string profileToken, PtzVector velocity, TimeSpan? timeout)
     {
         _logger.LogDebug("Starting continuous move with velocity ({X}, {Y}, {Z}) for profile {ProfileToken}", 
             velocity.X, velocity.Y, velocity.Z, profileToken);
@@ -231,7 +232,8 @@ public class PtzService : IPtzService
                             new XAttribute("x", velocity.X),
                             new XAttribute("y", velocity.Y)),
                         new XElement(_tt + "Zoom",
-                            new XAttribute("x", velocity.Z))))));
+                            new XAttribute("x", velocity.Z))),
+                    timeout.HasValue ? new XElement(_ptzNs + "Timeout", System.Xml.XmlConvert.ToString(timeout.Value)) : null)));
 
         try
         {
@@ -295,7 +297,7 @@ public class PtzService : IPtzService
             
             var status = new PtzStatus
             {
-                Position = ParsePosition(statusElement.Element(_ptzNs + "Position")),
+                Position = ParsePosition(statusElement.Element(_tt + "Position")),
                 IsMoving = ParseMoveStatus(statusElement),
                 UtcTime = ParseUtcTime(statusElement)
             };
@@ -329,11 +331,11 @@ public class PtzService : IPtzService
     
     private bool ParseMoveStatus(XElement statusElement)
     {
-        var moveStatusElement = statusElement.Element(_ptzNs + "MoveStatus");
+        var moveStatusElement = statusElement.Element(_tt + "MoveStatus");
         if (moveStatusElement == null) return false;
         
-        var panTiltStatus = moveStatusElement.Element(_ptzNs + "PanTilt");
-        var zoomStatus = moveStatusElement.Element(_ptzNs + "Zoom");
+        var panTiltStatus = moveStatusElement.Element(_tt + "PanTilt");
+        var zoomStatus = moveStatusElement.Element(_tt + "Zoom");
         
         var isPanTiltMoving = panTiltStatus?.Value == "MOVING";
         var isZoomMoving = zoomStatus?.Value == "MOVING";
@@ -343,10 +345,10 @@ public class PtzService : IPtzService
     
     private DateTime ParseUtcTime(XElement statusElement)
     {
-        var utcTimeElement = statusElement.Element(_ptzNs + "UtcTime");
+        var utcTimeElement = statusElement.Element(_tt + "UtcTime");
         if (utcTimeElement == null) return DateTime.UtcNow;
         
-        if (DateTime.TryParse(utcTimeElement.Value, out var dateTime))
+        if (DateTime.TryParse(utcTimeElement.Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var dateTime))
             return dateTime;
             
         return DateTime.UtcNow;
@@ -472,7 +474,7 @@ public class PtzService : IPtzService
     {
         // Use existing CreatePresetAsync implementation
         presetName ??= $"Preset_{DateTime.Now:yyyyMMddHHmmss}";
-        return CreatePresetAsync(profileToken, presetName);
+        return CreatePresetAsync(profileToken, presetName, presetToken);
     }
 
     public async Task<PtzPosition> GetPositionAsync(string profileToken)
@@ -482,9 +484,9 @@ public class PtzService : IPtzService
         return status.Position;
     }
 
-    public Task ContinuousMoveAsync(string profileToken, PtzVector velocity, TimeSpan? timeout = default)
+    public Task ContinuousMoveAsync(string profileToken, PtzVector velocity)
     {
-        return ContinuousMoveAsync(profileToken, velocity);
+        return ContinuousMoveAsync(profileToken, velocity, null);
     }
 
     public Task<List<PtzTour>> GetToursAsync(string profileToken)
