@@ -11,6 +11,7 @@ public sealed partial class OnvifDevice
     private static readonly XNamespace Wsnt = "http://docs.oasis-open.org/wsn/b-2";
     private static readonly XNamespace Wsa = "http://www.w3.org/2005/08/addressing";
     private static readonly XNamespace Tns1 = "http://www.onvif.org/ver10/topics";
+    private static readonly XNamespace Wstop = "http://docs.oasis-open.org/wsn/t-1";
     private const string ConcreteSet = "http://www.onvif.org/ver10/tev/topicExpression/ConcreteSet";
 
     private sealed record Notification(string Topic, DateTime Time, string Operation, (string Name, string Value)[] Source, (string Name, string Value)[] Data, string RecordingToken);
@@ -46,18 +47,19 @@ public sealed partial class OnvifDevice
 
     private void RegisterEvents()
     {
-        On(Tev + "GetEventProperties", _ => new XElement(Tev + "GetEventPropertiesResponse",
+        On(Tev + "GetServiceCapabilities", _ => new XElement(Tev + "GetServiceCapabilitiesResponse",
             new XElement(Tev + "Capabilities",
                 new XAttribute("WSPullPointSupport", "true"),
                 new XAttribute("WSPausableSubscriptionManagerInterfaceSupport", "false"),
                 new XAttribute("MaxNotificationProducers", 1),
                 new XAttribute("MaxPullPoints", 10),
-                new XAttribute("PersistentNotificationStorage", "false")),
+                new XAttribute("PersistentNotificationStorage", "false"))));
+        On(Tev + "GetEventProperties", _ => new XElement(Tev + "GetEventPropertiesResponse",
             new XElement(Tev + "TopicNamespaceLocation", "http://www.onvif.org/onvif/ver10/topics/topicns.xml"),
-            new XElement(Tev + "TopicSet",
-                new XElement(Tns1 + "PTZController", new XElement(Tns1 + "PresetReached")),
-                new XElement(Tns1 + "RecordingConfig", new XElement(Tns1 + "JobState")),
-                new XElement(Tns1 + "VideoSource", new XElement(Tns1 + "ImagingSettings")))));
+            new XElement(Wstop + "TopicSet",
+                new XElement(Tns1 + "PTZController", Topic("PresetReached")),
+                new XElement(Tns1 + "RecordingConfig", Topic("JobState")),
+                new XElement(Tns1 + "VideoSource", Topic("ImagingSettings")))));
 
         On(Tev + "CreatePullPointSubscription", request =>
         {
@@ -158,6 +160,10 @@ public sealed partial class OnvifDevice
     }
 
     /// <summary>An absolute xs:dateTime or a duration from now</summary>
+    /// <summary>A topic the device raises, with the description of its messages</summary>
+    private static XElement Topic(string name) =>
+        new(Tns1 + name, new XAttribute(Wstop + "topic", "true"), new XElement(Tt + "MessageDescription", new XAttribute("IsProperty", "true")));
+
     private static DateTime? TerminationTime(string? value, DateTime now)
     {
         if (string.IsNullOrWhiteSpace(value))

@@ -155,7 +155,10 @@ public sealed partial class OnvifDevice
             lock (_state)
             {
                 var job = RequiredJob(request.Required("JobToken"));
-                return new XElement(Trc + "GetRecordingJobStateResponse", new XElement(Trc + "State", job.Mode == "Active" ? "Active" : "Idle"));
+                return new XElement(Trc + "GetRecordingJobStateResponse", new XElement(Trc + "State",
+                    new XElement(Tt + "RecordingToken", job.RecordingToken),
+                    new XElement(Tt + "State", job.Mode == "Active" ? "Active" : "Idle"),
+                    new XElement(Tt + "Sources")));
             }
         });
 
@@ -213,17 +216,20 @@ public sealed partial class OnvifDevice
 
     private static void Configure(RecordingItem recording, SoapRequest request)
     {
-        var source = request.Operation.Descendants().FirstOrDefault(e => e.Name.LocalName == "Source");
-        recording.Source = SourceFields.ToDictionary(field => field, field => source?.Elements().FirstOrDefault(e => e.Name.LocalName == field)?.Value ?? string.Empty);
-        recording.Content = request.Text("Content") ?? string.Empty;
-        recording.MaximumRetentionTime = request.Text("MaximumRetentionTime");
+        var configuration = request.Operation.Element(Trc + "RecordingConfiguration") ?? throw new DeviceFault("RecordingConfiguration is missing");
+        var source = configuration.Element(Tt + "Source");
+        recording.Source = SourceFields.ToDictionary(field => field, field => source?.Element(Tt + field)?.Value ?? string.Empty);
+        recording.Content = configuration.Element(Tt + "Content")?.Value ?? throw new DeviceFault("Content is missing");
+        recording.MaximumRetentionTime = configuration.Element(Tt + "MaximumRetentionTime")?.Value;
     }
 
     private void Configure(RecordingJobItem job, SoapRequest request)
     {
-        job.RecordingToken = RequiredRecording(request.Required("RecordingToken")).Token;
-        job.Priority = int.Parse(request.Text("Priority") ?? "0");
-        SetMode(job, request.Required("Mode"));
+        var configuration = request.Operation.Element(Trc + "JobConfiguration") ?? throw new DeviceFault("JobConfiguration is missing");
+        string Required(string name) => configuration.Element(Tt + name)?.Value.Trim() ?? throw new DeviceFault($"{name} is missing");
+        job.RecordingToken = RequiredRecording(Required("RecordingToken")).Token;
+        job.Priority = int.Parse(configuration.Element(Tt + "Priority")?.Value ?? "0");
+        SetMode(job, Required("Mode"));
     }
 
     private void SetMode(RecordingJobItem job, string mode)
@@ -247,7 +253,9 @@ public sealed partial class OnvifDevice
                 new XElement(Tt + "Source", SourceFields.Select(field => new XElement(Tt + field, recording.Source.GetValueOrDefault(field, string.Empty)))),
                 new XElement(Tt + "Content", recording.Content),
                 recording.MaximumRetentionTime != null ? new XElement(Tt + "MaximumRetentionTime", recording.MaximumRetentionTime) : null),
-            new XElement(Tt + "Tracks", TrackContent(recording)));
+            new XElement(Tt + "Tracks", new XElement(Tt + "Track",
+                new XElement(Tt + "TrackToken", "VIDEO001"),
+                new XElement(Tt + "Configuration", new XElement(Tt + "TrackType", "Video"), new XElement(Tt + "Description", "Video track")))));
 
     /// <summary>Each recording holds one video track, recorded from its creation until now</summary>
     private static object[] TrackContent(RecordingItem recording) =>
@@ -277,8 +285,8 @@ public sealed partial class OnvifDevice
     {
         On(Trp + "GetServiceCapabilities", _ => new XElement(Trp + "GetServiceCapabilitiesResponse",
             new XElement(Trp + "Capabilities",
-                new XAttribute("ReversePlayback", "false"), new XAttribute("SessionTimeoutRange", 3600),
-                new XAttribute("RTP_RTSP_TCP", "true"), new XAttribute("RTSPTimeoutRange", 60))));
+                new XAttribute("ReversePlayback", "false"), new XAttribute("SessionTimeoutRange", "1 3600"),
+                new XAttribute("RTP_RTSP_TCP", "true"), new XAttribute("RTSPTimeoutRange", "1 60"))));
         On(Trp + "GetReplayUri", request =>
         {
             var stream = request.Required("Stream");
@@ -455,6 +463,8 @@ public sealed partial class OnvifDevice
     private static XElement RecordingInformation(RecordingItem recording) =>
         new(Tse + "RecordingInformation",
             new XElement(Tt + "RecordingToken", recording.Token),
+            new XElement(Tt + "EarliestRecording", Time(recording.Created)),
+            new XElement(Tt + "LatestRecording", Time(DateTime.UtcNow)),
             new XElement(Tt + "Content", recording.Content),
             new XElement(Tt + "RecordingStatus", SourceFields.Select(field => new XElement(Tt + field, recording.Source[field]))),
             new XElement(Tt + "Track", TrackContent(recording)));

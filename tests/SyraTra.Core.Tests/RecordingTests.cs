@@ -34,7 +34,7 @@ public class RecordingTests : IClassFixture<StandInCamera>
         Assert.Equal(("Front door camera", "Gate", TimeSpan.FromDays(7)),
             (recording.Configuration.Content, recording.Configuration.Source!.Location, recording.Configuration.MaximumRetentionTime));
         var track = Assert.Single(recording.Tracks);
-        Assert.Equal(("VIDEO001", TrackType.Video), (track.TrackToken, track.TrackType));
+        Assert.Equal(("VIDEO001", TrackType.Video, "Video track"), (track.TrackToken, track.TrackType, track.Description));
 
         await _recording.SetRecordingConfigurationAsync(token, Configuration("Back door camera"));
         Assert.Equal("Back door camera", (await _recording.GetRecordingAsync(token)).Configuration.Content);

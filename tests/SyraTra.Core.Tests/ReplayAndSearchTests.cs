@@ -25,7 +25,8 @@ public class ReplayAndSearchTests : IClassFixture<StandInCamera>
         var replay = new OnvifReplayService(_camera.Http, _camera.Credentials(), _camera.Endpoint);
         var token = await CreateRecordingAsync("vs_1");
 
-        Assert.True((await replay.GetServiceCapabilitiesAsync()).RTP_RTSP_TCP);
+        var capabilities = await replay.GetServiceCapabilitiesAsync();
+        Assert.Equal((true, 3600f, 60f), (capabilities.RTP_RTSP_TCP, capabilities.SessionTimeoutRange, capabilities.RTSPTimeoutRange));
         var uri = await replay.GetReplayUriAsync(token, new StreamSetup { Stream = StreamType.RTP_Multicast, Transport = new Transport { Protocol = TransportProtocol.TCP } });
         Assert.Equal($"rtsp://127.0.0.1:{_camera.Device.Port}/replay/{token}?stream=RTP_Multicast&transport=TCP", uri.Uri);
 
@@ -82,7 +83,7 @@ public class ReplayAndSearchTests : IClassFixture<StandInCamera>
         Assert.Equal(SearchState.Completed, await _search.GetSearchStateAsync(metadata));
 
         var information = await _search.GetRecordingInformationAsync(token);
-        Assert.Equal(("From attributes", "attributes"), (information.Content, information.RecordingStatus.SourceId));
+        Assert.Equal(("From attributes", "attributes", true, true), (information.Content, information.RecordingStatus.SourceId, information.EarliestRecording, information.LatestRecording));
         await Assert.ThrowsAsync<Exception>(() => _search.GetRecordingInformationAsync("unknown"));
 
         var attributes = Assert.Single(await _search.GetMediaAttributesAsync(new List<string> { token }, DateTime.UtcNow.AddSeconds(1)));

@@ -2,6 +2,7 @@ using SyraTra.Core.Authentication;
 using SyraTra.Core.Models.Authentication;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -636,8 +637,8 @@ namespace SyraTra.Core.Recording
 
             var info = new RecordingInformation
             {
-                EarliestRecording = bool.Parse(elem.Element(tt + "EarliestRecording")?.Value ?? "false"),
-                LatestRecording = bool.Parse(elem.Element(tt + "LatestRecording")?.Value ?? "false"),
+                EarliestRecording = elem.Element(tt + "EarliestRecording") != null,
+                LatestRecording = elem.Element(tt + "LatestRecording") != null,
                 Content = elem.Element(tt + "Content")?.Value
             };
 
@@ -709,7 +710,7 @@ namespace SyraTra.Core.Recording
                     Bitrate = int.TryParse(videoAttrs.Element(tt + "Bitrate")?.Value, out int bitrate) ? bitrate : null,
                     Width = int.Parse(videoAttrs.Element(tt + "Width")?.Value ?? "0"),
                     Height = int.Parse(videoAttrs.Element(tt + "Height")?.Value ?? "0"),
-                    Framerate = float.TryParse(videoAttrs.Element(tt + "Framerate")?.Value, out float framerate) ? framerate : null,
+                    Framerate = float.TryParse(videoAttrs.Element(tt + "Framerate")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float framerate) ? framerate : null,
                     Encoding = videoAttrs.Element(tt + "Encoding")?.Value
                 };
             }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Xml.Linq;
@@ -20,8 +21,8 @@ public class OnvifEventsService : IEventsService
     private readonly IAuthenticator _authenticator;
 
     // Track active subscriptions and their monitoring tasks
-    private readonly Dictionary<string, CancellationTokenSource> _monitoringTasks = new();
-    private readonly Dictionary<string, EventSubscription> _activeSubscriptions = new();
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _monitoringTasks = new();
+    private readonly ConcurrentDictionary<string, EventSubscription> _activeSubscriptions = new();
 
     public OnvifEventsService(
         HttpClient httpClient,
@@ -42,7 +43,7 @@ public class OnvifEventsService : IEventsService
     {
         try
         {
-            var soapRequest = BuildGetEventPropertiesRequest();
+            var soapRequest = BuildGetEventPropertiesRequest("GetServiceCapabilities");
             var response = await SendEventRequestAsync(soapRequest);
             return ParseEventCapabilities(response);
         }
@@ -136,12 +137,12 @@ public class OnvifEventsService : IEventsService
             var soapRequest = BuildUnsubscribeRequest();
             await SendSubscriptionRequestAsync(subscription.Address, soapRequest);
             
-            _activeSubscriptions.Remove(subscriptionId);
+            _activeSubscriptions.TryRemove(subscriptionId, out _);
             
             if (_monitoringTasks.TryGetValue(subscriptionId, out var cts))
             {
                 cts.Cancel();
-                _monitoringTasks.Remove(subscriptionId);
+                _monitoringTasks.TryRemove(subscriptionId, out _);
             }
         }
         catch (Exception ex)
@@ -204,7 +205,7 @@ public class OnvifEventsService : IEventsService
         if (_monitoringTasks.TryGetValue(subscriptionId, out var cts))
         {
             cts.Cancel();
-            _monitoringTasks.Remove(subscriptionId);
+            _monitoringTasks.TryRemove(subscriptionId, out _);
         }
 
         await UnsubscribeAsync(subscriptionId);
@@ -315,9 +316,9 @@ public class OnvifEventsService : IEventsService
     }
 
     /// <summary>
-    /// Builds GetEventProperties SOAP request
+    /// Builds GetEventProperties SOAP request, or another event service request without parameters
     /// </summary>
-    private string BuildGetEventPropertiesRequest()
+    private string BuildGetEventPropertiesRequest(string operation = "GetEventProperties")
     {
         var securityHeader = _authenticator is IWsseAuthenticator wsse
             ? wsse.GenerateWsseSecurityHeader(_credentials)
@@ -328,7 +329,7 @@ public class OnvifEventsService : IEventsService
                xmlns:tev='http://www.onvif.org/ver10/events/wsdl'>
     <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
-        <tev:GetEventProperties/>
+        <tev:{operation}/>
     </soap:Body>
 </soap:Envelope>";
 
@@ -653,7 +654,7 @@ public class OnvifEventsService : IEventsService
             var ns = (XNamespace)"http://www.onvif.org/ver10/events/wsdl";
             var nsWstop = (XNamespace)"http://docs.oasis-open.org/wsn/t-1";
 
-            var topicSet = doc.Descendants(ns + "TopicSet").FirstOrDefault();
+            var topicSet = doc.Descendants(nsWstop + "TopicSet").FirstOrDefault();
             if (topicSet != null)
             {
                 ParseTopicSetRecursive(topicSet, "", topics);
@@ -672,7 +673,7 @@ public class OnvifEventsService : IEventsService
     /// </summary>
     private void ParseTopicSetRecursive(XElement element, string parentPath, List<string> topics)
     {
-        foreach (var child in element.Elements())
+        foreach (var child in element.Elements().Where(e => e.Name.Namespace != "http://www.onvif.org/ver10/schema"))
         {
             var topicName = child.Name.LocalName;
             var currentPath = string.IsNullOrEmpty(parentPath) ? topicName : $"{parentPath}/{topicName}";

@@ -450,7 +450,7 @@ namespace SyraTra.Core.Recording
                 recording.Configuration = ParseRecordingConfiguration(configElem);
             }
 
-            foreach (var trackElem in elem.Elements(tt + "Tracks"))
+            foreach (var trackElem in elem.Elements(tt + "Tracks").Elements(tt + "Track"))
             {
                 recording.Tracks.Add(ParseTrack(trackElem));
             }
@@ -492,10 +492,10 @@ namespace SyraTra.Core.Recording
             var track = new Track
             {
                 TrackToken = trackElem.Element(tt + "TrackToken")?.Value ?? string.Empty,
-                Description = trackElem.Element(tt + "Description")?.Value ?? string.Empty
+                Description = trackElem.Element(tt + "Configuration")?.Element(tt + "Description")?.Value ?? string.Empty
             };
 
-            var trackTypeElem = trackElem.Element(tt + "TrackType")?.Value;
+            var trackTypeElem = trackElem.Element(tt + "Configuration")?.Element(tt + "TrackType")?.Value;
             if (!string.IsNullOrEmpty(trackTypeElem))
             {
                 Enum.TryParse(trackTypeElem, out TrackType trackType);
@@ -582,7 +582,7 @@ namespace SyraTra.Core.Recording
 
             return new RecordingJobState
             {
-                State = stateElem.Value
+                State = stateElem.Element(tt + "State")?.Value ?? string.Empty
             };
         }
 
@@ -616,7 +616,7 @@ namespace SyraTra.Core.Recording
 
             if (config.Source != null)
             {
-                configElem.Add(new XElement(trc + "Source",
+                configElem.Add(new XElement(tt + "Source",
                     new XElement(tt + "SourceId", config.Source.SourceId),
                     new XElement(tt + "Name", config.Source.Name),
                     new XElement(tt + "Location", config.Source.Location),
@@ -624,11 +624,11 @@ namespace SyraTra.Core.Recording
                     new XElement(tt + "Address", config.Source.Address)));
             }
 
-            configElem.Add(new XElement(trc + "Content", config.Content));
+            configElem.Add(new XElement(tt + "Content", config.Content));
 
             if (config.MaximumRetentionTime.HasValue)
             {
-                configElem.Add(new XElement(trc + "MaximumRetentionTime",
+                configElem.Add(new XElement(tt + "MaximumRetentionTime",
                     XmlConvert.ToString(config.MaximumRetentionTime.Value)));
             }
 
@@ -638,9 +638,9 @@ namespace SyraTra.Core.Recording
         private XElement SerializeRecordingJobConfiguration(RecordingJobConfiguration config)
         {
             return new XElement(trc + "JobConfiguration",
-                new XElement(trc + "RecordingToken", config.RecordingToken),
-                new XElement(trc + "Mode", config.Mode.ToString()),
-                new XElement(trc + "Priority", config.Priority));
+                new XElement(tt + "RecordingToken", config.RecordingToken),
+                new XElement(tt + "Mode", config.Mode.ToString()),
+                new XElement(tt + "Priority", config.Priority));
         }
     }
 }

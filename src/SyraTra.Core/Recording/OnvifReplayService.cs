@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -200,9 +201,9 @@ namespace SyraTra.Core.Recording
             return new ReplayCapabilities
             {
                 ReversePlayback = bool.Parse(capsElement.Attribute("ReversePlayback")?.Value ?? "false"),
-                SessionTimeoutRange = float.Parse(capsElement.Attribute("SessionTimeoutRange")?.Value ?? "0"),
+                SessionTimeoutRange = float.Parse((capsElement.Attribute("SessionTimeoutRange")?.Value ?? "0").Split(' ', StringSplitOptions.RemoveEmptyEntries)[^1], CultureInfo.InvariantCulture),
                 RTP_RTSP_TCP = bool.Parse(capsElement.Attribute("RTP_RTSP_TCP")?.Value ?? "false"),
-                RTSPTimeoutRange = float.Parse(capsElement.Attribute("RTSPTimeoutRange")?.Value ?? "0")
+                RTSPTimeoutRange = float.Parse((capsElement.Attribute("RTSPTimeoutRange")?.Value ?? "0").Split(' ', StringSplitOptions.RemoveEmptyEntries)[^1], CultureInfo.InvariantCulture)
             };
         }
 
