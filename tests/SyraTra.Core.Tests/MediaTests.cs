@@ -76,6 +76,10 @@ public class MediaTests : IClassFixture<StandInCamera>
         var changed = await media.GetVideoEncoderConfigurationAsync("vec_2");
         Assert.Equal((1280, 720, 2048, 15, 3f), (changed.Width, changed.Height, changed.Bitrate, changed.FrameRate, changed.Quality));
 
+        var main = await media.GetVideoEncoderConfigurationAsync("vec_1");
+        await media.SetVideoEncoderConfigurationAsync("profile_1", main);
+        Assert.Equal(4.5f, (await media.GetVideoEncoderConfigurationAsync("vec_1")).Quality);
+
         encoder.Width = 4096;
         await Assert.ThrowsAsync<Exception>(() => media.SetVideoEncoderConfigurationAsync("profile_2", encoder));
         await Assert.ThrowsAsync<Exception>(() => media.GetMediaProfileAsync("nope"));

@@ -478,7 +478,7 @@ public class OnvifMediaService : IMediaService
           <tt:Width>{configuration.Width}</tt:Width>
           <tt:Height>{configuration.Height}</tt:Height>
         </tt:Resolution>
-        <tt:Quality>{configuration.Quality}</tt:Quality>
+        <tt:Quality>{configuration.Quality.ToString(CultureInfo.InvariantCulture)}</tt:Quality>
         <tt:RateControl>
           <tt:FrameRateLimit>{configuration.FrameRate}</tt:FrameRateLimit>
           <tt:EncodingInterval>1</tt:EncodingInterval>
@@ -752,7 +752,7 @@ public class OnvifMediaService : IMediaService
             Encoding = veConfig.Element(tt + "Encoding")?.Value ?? string.Empty,
             Width = width,
             Height = height,
-            Quality = (int)Math.Round(qualityDouble),
+            Quality = (float)qualityDouble,
             FrameRate = frameRateLimit,
             Bitrate = bitrateLimit,
             GuaranteedFrameRate = guaranteedFrameRate
