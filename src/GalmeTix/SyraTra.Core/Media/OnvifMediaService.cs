@@ -564,27 +564,8 @@ public class OnvifMediaService : IMediaService
 
     private string BuildGetBackchannelUriRequest(string profileToken)
     {
-        var wsseHeader = GetWsseHeader();
-
-        return $@"<?xml version='1.0' encoding='UTF-8'?>
-            <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope'
-                          xmlns:trt='http://www.onvif.org/ver10/media/wsdl'
-                          xmlns:tt='http://www.onvif.org/ver10/schema'>
-                <soap:Header>
-                {wsseHeader}
-                </soap:Header>
-                <soap:Body>
-                    <trt:GetStreamUri>
-                        <trt:StreamSetup>
-                            <tt:Stream>RTP-Unicast</tt:Stream>
-                            <tt:Transport>
-                                <tt:Protocol>RTSP</tt:Protocol>
-                            </tt:Transport>
-                        </trt:StreamSetup>
-                        <trt:ProfileToken>{profileToken}</trt:ProfileToken>
-                    </trt:GetStreamUri>
-                </soap:Body>
-            </soap:Envelope>";
+        // The audio backchannel is opened on the profile's RTSP stream URI
+        return BuildGetStreamUriRequest(profileToken);
     }
 
     private string? ParseUri(string soapResponse)
