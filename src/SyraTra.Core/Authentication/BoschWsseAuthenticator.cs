@@ -56,7 +56,7 @@ public class BoschWsseAuthenticator : IWsseAuthenticator
     /// </summary>
     public string GenerateWsseSecurityHeader(OnvifCredentials credentials, DateTime? overrideTime = null)
     {
-        // Use provided time, or camera time if available, otherwise use UTC now
+        // Use provided time, or camera time (as set, moved on since) if available, otherwise use UTC now
         var timestamp = overrideTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
             ?? (_cameraTime + (DateTime.UtcNow - _cameraTimeSetAt))?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
             ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");

@@ -197,8 +197,8 @@ public class OnvifSoapClient
         
         // Configure message version based on SOAP version
         binding.SoapMessageVersion = soapVersion == OnvifSoapVersion.Soap11 
-                ? MessageVersion.Soap11 
-                : MessageVersion.Soap12WSAddressing10;
+            ? MessageVersion.Soap11 
+            : MessageVersion.Soap12WSAddressing10;
         
         return binding;
     }
