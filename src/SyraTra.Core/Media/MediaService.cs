@@ -288,7 +288,7 @@ public class OnvifMedia2Service : IMediaService
                     Width = int.Parse(videoEncoder.Element(tt + "Resolution")?.Element(tt + "Width")?.Value ?? "0"),
                     Height = int.Parse(videoEncoder.Element(tt + "Resolution")?.Element(tt + "Height")?.Value ?? "0"),
                     Quality = float.Parse(videoEncoder.Element(tt + "Quality")?.Value ?? "0", System.Globalization.CultureInfo.InvariantCulture),
-                    FrameRate = int.Parse(videoEncoder.Element(tt + "RateControl")?.Element(tt + "FrameRateLimit")?.Value ?? "0"),
+                    FrameRate = (int)float.Parse(videoEncoder.Element(tt + "RateControl")?.Element(tt + "FrameRateLimit")?.Value ?? "0", System.Globalization.CultureInfo.InvariantCulture),
                     Bitrate = int.Parse(videoEncoder.Element(tt + "RateControl")?.Element(tt + "BitrateLimit")?.Value ?? "0")
                 };
             }
