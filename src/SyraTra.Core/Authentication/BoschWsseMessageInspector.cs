@@ -15,13 +15,11 @@ namespace SyraTra.Core.Authentication
     {
         private readonly OnvifCredentials _credentials;
         private readonly BoschWsseAuthenticator _authenticator;
-        private readonly DateTime? _cameraTime;
         private readonly ILogger _logger;
 
         public BoschWsseMessageInspector(OnvifCredentials credentials, DateTime? cameraTime, ILogger logger)
         {
             _credentials = credentials;
-            _cameraTime = cameraTime;
             _logger = logger;
             _authenticator = new BoschWsseAuthenticator();
             
