@@ -70,17 +70,17 @@ public class OnvifMedia2Service : IMediaService
     private readonly HttpClient _httpClient;
     private readonly ILogger<OnvifMedia2Service>? _logger;
     private readonly OnvifCredentials _credentials;
-    private readonly string _deviceEndpoint;
-    private readonly IAuthenticator _wsseAuthenticator;
+    private readonly string _mediaEndpoint;
+    private readonly IAuthenticator _authenticator;
 
     public OnvifMedia2Service(HttpClient httpClient, OnvifCredentials credentials, string deviceEndpoint, ILogger<OnvifMedia2Service>? logger = null, IAuthenticator? authenticator = null)
     {
         _httpClient = httpClient;
         _credentials = credentials;
         // The Media2 endpoint is derived from the device service endpoint.
-        _deviceEndpoint = deviceEndpoint.Replace("/device_service", "/Media2");
+        _mediaEndpoint = deviceEndpoint.Replace("/device_service", "/Media2");
         _logger = logger;
-        _wsseAuthenticator = authenticator ?? new WsseAuthenticator();
+        _authenticator = authenticator ?? new WsseAuthenticator();
     }
     
     public async Task<string> GetSnapshotUri(string profileToken)
@@ -88,12 +88,12 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetSnapshotUriRequest(profileToken);
-            var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
+            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
-                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), System.Text.Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), System.Text.Encoding.UTF8, "application/soap+xml")
             };
 
-            var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(
+            var authHeader = await _authenticator.GetAuthHeaderAsync(
                 request, 
                 _credentials);
             request.Headers.Authorization = authHeader;
@@ -116,12 +116,12 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetProfilesRequest();
-            var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
+            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
-                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
 
-            var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(
+            var authHeader = await _authenticator.GetAuthHeaderAsync(
                 request,
                 _credentials);
             request.Headers.Authorization = authHeader;
@@ -154,12 +154,12 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetStreamUriRequest(profileToken);
-            var request = new HttpRequestMessage(HttpMethod.Post, _deviceEndpoint)
+            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
-                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _wsseAuthenticator, _credentials), Encoding.UTF8, "application/soap+xml")
+                Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
 
-            var authHeader = await _wsseAuthenticator.GetAuthHeaderAsync(
+            var authHeader = await _authenticator.GetAuthHeaderAsync(
                 request, 
                 _credentials);
             request.Headers.Authorization = authHeader;
@@ -224,12 +224,12 @@ public class OnvifMedia2Service : IMediaService
     private string ParseUri(string soapResponse)
     {
         var doc = XDocument.Parse(soapResponse);
-        var tns = (XNamespace)"http://www.onvif.org/ver20/media/wsdl";
+        var tr2 = (XNamespace)"http://www.onvif.org/ver20/media/wsdl";
         
         // Namespace is http://www.onvif.org/ver20/media/wsdl for the Uri element
         // GetStreamUriResponse -> Uri
         
-        var uri = doc.Descendants(tns + "Uri").FirstOrDefault()?.Value;
+        var uri = doc.Descendants(tr2 + "Uri").FirstOrDefault()?.Value;
         if (string.IsNullOrEmpty(uri))
         {
             _logger?.LogError("Could not find Uri element in response");
