@@ -23,7 +23,7 @@ public class OnvifMediaService : IMediaService
     private string _mediaEndpoint;
     private readonly IAuthenticator? _authenticator;
     
-    private readonly bool _useWsseInSoapBody;
+    private readonly bool _useWsseInSoapHeader;
 
     public OnvifMediaService(HttpClient httpClient, OnvifCredentials credentials, string mediaEndpoint, ILogger<OnvifMediaService>? logger = null, IAuthenticator? authenticator = null)
     {
@@ -33,14 +33,14 @@ public class OnvifMediaService : IMediaService
         _logger = logger;
         _authenticator = authenticator ?? new WsseAuthenticator();
         
-        _useWsseInSoapBody = _authenticator is WsseAuthenticator ||
+        _useWsseInSoapHeader = _authenticator is WsseAuthenticator ||
                              _authenticator is AxisWsseAuthenticator ||
                              _authenticator is BoschWsseAuthenticator ||
                              _authenticator is SimplifiedAxisAuthenticator ||
                              _authenticator is CorrectAxisAuthenticator ||
                              _authenticator is PhpCompatibleAuthenticator;
                              
-        _logger?.LogInformation($"MediaService using {_authenticator.GetType().Name}, WSSE in body: {_useWsseInSoapBody}");
+        _logger?.LogInformation($"MediaService using {_authenticator.GetType().Name}, WSSE in body: {_useWsseInSoapHeader}");
     }
 
     public async Task<List<MediaProfile>> GetMediaProfilesAsync()
@@ -318,7 +318,7 @@ public class OnvifMediaService : IMediaService
             Content = new StringContent(requestXml, Encoding.UTF8, "application/soap+xml")
         };
 
-        if (!_useWsseInSoapBody && _authenticator != null)
+        if (!_useWsseInSoapHeader && _authenticator != null)
         {
             try
             {
@@ -356,7 +356,7 @@ public class OnvifMediaService : IMediaService
             Content = new StringContent(requestXml, Encoding.UTF8, "application/soap+xml")
         };
 
-        if (!_useWsseInSoapBody && _authenticator != null)
+        if (!_useWsseInSoapHeader && _authenticator != null)
         {
             try
             {
@@ -387,7 +387,7 @@ public class OnvifMediaService : IMediaService
 
     private string GetWsseHeader()
     {
-        if (_useWsseInSoapBody)
+        if (_useWsseInSoapHeader)
         {
             var wsseAuth = _authenticator as IWsseAuthenticator;
             if (wsseAuth != null)
