@@ -290,7 +290,7 @@ namespace SyraTra.Core.Recording
 
                 var request = BuildSoapRequest("ExportRecordedData", exportElem);
                 var response = await SendRequestAsync(request);
-                return ParseExportUri(response);
+                return ParseOperationToken(response);
             }
             catch (Exception ex)
             {
@@ -345,9 +345,9 @@ namespace SyraTra.Core.Recording
             if (_authenticator is IWsseAuthenticator wsseAuthenticator)
             {
                 string wsseHeaderXml = wsseAuthenticator.GenerateWsseSecurityHeader(_credentials);
-                XElement wsseSecurityElem = XElement.Parse(
+                XElement headerElem = XElement.Parse(
                     $"<soap:Header xmlns:soap='{soapNs.NamespaceName}'>{wsseHeaderXml}</soap:Header>");
-                envelope.Add(wsseSecurityElem);
+                envelope.Add(headerElem);
             }
             else
             {
@@ -495,23 +495,23 @@ namespace SyraTra.Core.Recording
                 Description = trackElem.Element(tt + "Configuration")?.Element(tt + "Description")?.Value ?? string.Empty
             };
 
-            var trackTypeElem = trackElem.Element(tt + "Configuration")?.Element(tt + "TrackType")?.Value;
-            if (!string.IsNullOrEmpty(trackTypeElem))
+            var trackTypeStr = trackElem.Element(tt + "Configuration")?.Element(tt + "TrackType")?.Value;
+            if (!string.IsNullOrEmpty(trackTypeStr))
             {
-                Enum.TryParse(trackTypeElem, out TrackType trackType);
+                Enum.TryParse(trackTypeStr, out TrackType trackType);
                 track.TrackType = trackType;
             }
 
-            var dataFromElem = trackElem.Element(tt + "DataFrom")?.Value;
-            if (!string.IsNullOrEmpty(dataFromElem))
+            var dataFromStr = trackElem.Element(tt + "DataFrom")?.Value;
+            if (!string.IsNullOrEmpty(dataFromStr))
             {
-                track.DataFrom = DateTime.Parse(dataFromElem);
+                track.DataFrom = DateTime.Parse(dataFromStr);
             }
 
-            var dataToElem = trackElem.Element(tt + "DataTo")?.Value;
-            if (!string.IsNullOrEmpty(dataToElem))
+            var dataToStr = trackElem.Element(tt + "DataTo")?.Value;
+            if (!string.IsNullOrEmpty(dataToStr))
             {
-                track.DataTo = DateTime.Parse(dataToElem);
+                track.DataTo = DateTime.Parse(dataToStr);
             }
 
             return track;
@@ -564,10 +564,10 @@ namespace SyraTra.Core.Recording
                 Priority = int.Parse(config.Element(tt + "Priority")?.Value ?? "0")
             };
 
-            var modeElem = config.Element(tt + "Mode")?.Value;
-            if (!string.IsNullOrEmpty(modeElem))
+            var modeStr = config.Element(tt + "Mode")?.Value;
+            if (!string.IsNullOrEmpty(modeStr))
             {
-                Enum.TryParse(modeElem, out RecordingJobMode mode);
+                Enum.TryParse(modeStr, out RecordingJobMode mode);
                 jobConfig.Mode = mode;
             }
 
@@ -598,10 +598,10 @@ namespace SyraTra.Core.Recording
             return tokenElem?.Value ?? string.Empty;
         }
 
-        private string ParseExportUri(XDocument response)
+        private string ParseOperationToken(XDocument response)
         {
-            var uriElem = response.Descendants(trc + "OperationToken").FirstOrDefault();
-            return uriElem?.Value ?? string.Empty;
+            var tokenElem = response.Descendants(trc + "OperationToken").FirstOrDefault();
+            return tokenElem?.Value ?? string.Empty;
         }
 
         private string ParseExportState(XDocument response)
