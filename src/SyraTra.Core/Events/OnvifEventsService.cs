@@ -541,7 +541,6 @@ public class OnvifEventsService : IEventsService
         var doc = XDocument.Parse(soapResponse);
         var ns = (XNamespace)"http://www.onvif.org/ver10/events/wsdl";
         var nsWsn = (XNamespace)"http://docs.oasis-open.org/wsn/b-2";
-        var nsTns = (XNamespace)"http://www.onvif.org/ver10/schema";
         
         var responseElement = doc.Descendants(ns + "PullMessagesResponse").FirstOrDefault();
         if (responseElement == null)
@@ -580,7 +579,6 @@ public class OnvifEventsService : IEventsService
             var nsTns = (XNamespace)"http://www.onvif.org/ver10/schema";
             
             var topicElement = message.Element(nsWsn + "Topic");
-            var dialect = topicElement?.Attribute("Dialect")?.Value;
             var topic = topicElement?.Value ?? "";
             
             var messageElement = message.Element(nsWsn + "Message")?.Element(nsTns + "Message");
@@ -651,7 +649,6 @@ public class OnvifEventsService : IEventsService
         try
         {
             var doc = XDocument.Parse(soapResponse);
-            var ns = (XNamespace)"http://www.onvif.org/ver10/events/wsdl";
             var nsWstop = (XNamespace)"http://docs.oasis-open.org/wsn/t-1";
 
             var topicSet = doc.Descendants(nsWstop + "TopicSet").FirstOrDefault();

@@ -13,7 +13,7 @@ namespace SyraTra.Core.Exceptions
         public OnvifAuthenticationException(string message)
             : base(message, "Authentication", "AuthenticationFailed")
         {
-            AuthenticationExceptions = new List<Exception>(); ;
+            AuthenticationExceptions = new List<Exception>();
         }
 
         public OnvifAuthenticationException(string message, Exception innerException)

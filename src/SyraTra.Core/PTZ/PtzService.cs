@@ -20,7 +20,6 @@ public class PtzService : IPtzService
     private readonly IAuthenticator _authenticator;
     private readonly XNamespace _soapNs = "http://www.w3.org/2003/05/soap-envelope";
     private readonly XNamespace _ptzNs = "http://www.onvif.org/ver20/ptz/wsdl";
-    private readonly XNamespace _tptzNs = "http://www.onvif.org/ver20/ptz/wsdl/types";
     private readonly XNamespace _tt = "http://www.onvif.org/ver10/schema";
 
     public PtzService(HttpClient httpClient, OnvifCredentials credentials, string endpoint, ILogger<PtzService> logger, IAuthenticator? authenticator = null)
