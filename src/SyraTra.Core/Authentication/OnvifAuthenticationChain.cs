@@ -58,7 +58,7 @@ namespace SyraTra.Core.Authentication
                 try
                 {
                     // Try to get the DirectSoapAuthenticator from DI using the service locator pattern
-                    var directAuthenticator = _serviceProvider.GetService(typeof(DirectSoapAuthenticator)) as DirectSoapAuthenticator;
+                    var directAuthenticator = _serviceProvider.GetService<DirectSoapAuthenticator>();
                     if (directAuthenticator != null)
                     {
                         _logger.LogDebug("Trying DirectSoapAuthenticator with SOAP 1.2 for HFX server");
@@ -85,7 +85,7 @@ namespace SyraTra.Core.Authentication
                 try
                 {
                     // First try to get BasicAuthenticator from the DI container
-                    var basicAuthenticator = _serviceProvider.GetService(typeof(BasicAuthenticator)) as BasicAuthenticator;
+                    var basicAuthenticator = _serviceProvider.GetService<BasicAuthenticator>();
                     if (basicAuthenticator != null)
                     {
                         _logger.LogDebug("Trying SOAP 1.2 with BasicAuthenticator for HFX server");
@@ -117,7 +117,7 @@ namespace SyraTra.Core.Authentication
                 // Try Bosch-specific authenticator first
                 try
                 {
-                    var boschAuthenticator = _serviceProvider.GetService(typeof(BoschWsseAuthenticator)) as BoschWsseAuthenticator;
+                    var boschAuthenticator = _serviceProvider.GetService<BoschWsseAuthenticator>();
                     if (boschAuthenticator != null)
                     {
                         _logger.LogDebug("Trying BoschWsseAuthenticator with SOAP 1.2 for Bosch camera");
