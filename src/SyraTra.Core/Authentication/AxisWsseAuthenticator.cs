@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.ServiceModel;
 using System.ServiceModel.Description;
@@ -32,8 +33,8 @@ public class AxisWsseAuthenticator : IWsseAuthenticator
     public string GenerateWsseSecurityHeader(OnvifCredentials credentials)
     {
         // Generate timestamp in XMLDATETIME format with 'Z' suffix
-        string created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-        string expires = DateTime.UtcNow.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ssZ");
+        string created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        string expires = DateTime.UtcNow.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         
         // For Axis cameras, we use plain password text (not digest)
         return $@"

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -57,9 +58,9 @@ public class BoschWsseAuthenticator : IWsseAuthenticator
     public string GenerateWsseSecurityHeader(OnvifCredentials credentials, DateTime? overrideTime = null)
     {
         // Use provided time, or camera time (as set, moved on since) if available, otherwise use UTC now
-        var timestamp = overrideTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
-            ?? (_cameraTime + (DateTime.UtcNow - _cameraTimeSetAt))?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") 
-            ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        var timestamp = overrideTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture) 
+            ?? (_cameraTime + (DateTime.UtcNow - _cameraTimeSetAt))?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture) 
+            ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         
         // Generate a random nonce
         var nonce = GenerateNonce();

@@ -59,6 +59,7 @@ namespace SyraTra.Core.Authentication
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error adding WSSE security header to SOAP message");
+                throw;
             }
             
             return null;

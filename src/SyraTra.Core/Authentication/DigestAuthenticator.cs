@@ -92,9 +92,10 @@ namespace SyraTra.Core.Authentication
                 }
                 
                 // Get the authentication challenge
-                var authChallenge = challengeResponse.Headers.WwwAuthenticate.First();
+                var authChallenge = challengeResponse.Headers.WwwAuthenticate.FirstOrDefault(h => h.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase))
+                    ?? challengeResponse.Headers.WwwAuthenticate.First();
                 
-                if (authChallenge.Scheme != "Digest")
+                if (!authChallenge.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException($"Authentication type is not Digest but {authChallenge.Scheme}");
                 }

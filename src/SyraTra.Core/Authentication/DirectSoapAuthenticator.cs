@@ -25,7 +25,7 @@ namespace SyraTra.Core.Authentication
         public Task<AuthenticationHeaderValue?> GetAuthHeaderAsync(HttpRequestMessage request, OnvifCredentials credentials)
         {
             // Use simple Basic auth with exact header format
-            var authBytes = Encoding.ASCII.GetBytes($"{credentials.Username}:{credentials.Password}");
+            var authBytes = Encoding.UTF8.GetBytes($"{credentials.Username}:{credentials.Password}");
             var authHeader = Convert.ToBase64String(authBytes);
             var authHeaderValue = new AuthenticationHeaderValue("Basic", authHeader);
             

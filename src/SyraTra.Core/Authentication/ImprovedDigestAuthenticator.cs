@@ -33,10 +33,10 @@ namespace SyraTra.Core.Authentication
                 // Try multiple common ONVIF endpoints in order of likelihood
                 string[] possibleEndpoints = new[] {
                     request.RequestUri?.ToString() ?? "",
-                    $"http://{request.RequestUri?.Host}/onvif/device_service",
-                    $"http://{request.RequestUri?.Host}/onvif/service",
-                    $"http://{request.RequestUri?.Host}/onvif/services",
-                    $"http://{request.RequestUri?.Host}/onvif"
+                    $"{request.RequestUri?.GetLeftPart(UriPartial.Authority)}/onvif/device_service",
+                    $"{request.RequestUri?.GetLeftPart(UriPartial.Authority)}/onvif/service",
+                    $"{request.RequestUri?.GetLeftPart(UriPartial.Authority)}/onvif/services",
+                    $"{request.RequestUri?.GetLeftPart(UriPartial.Authority)}/onvif"
                 };
                 
                 // Try each endpoint
@@ -62,10 +62,11 @@ namespace SyraTra.Core.Authentication
                         {
                             if (challengeResponse.Headers.WwwAuthenticate.Any())
                             {
-                                var challenge = challengeResponse.Headers.WwwAuthenticate.First();
+                                var challenge = challengeResponse.Headers.WwwAuthenticate.FirstOrDefault(h => h.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase))
+                                    ?? challengeResponse.Headers.WwwAuthenticate.First();
                                 
                                 // Only process if it's a Digest challenge
-                                if (challenge.Scheme == "Digest")
+                                if (challenge.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase))
                                 {
                                     _logger.LogDebug($"Found Digest auth challenge at {endpoint}");
                                     

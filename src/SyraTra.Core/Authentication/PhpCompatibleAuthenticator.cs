@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security;
@@ -57,7 +58,7 @@ namespace SyraTra.Core.Authentication
         public string GenerateWsseSecurityHeader(OnvifCredentials credentials)
         {
             // Get the current UTC time in ISO 8601 format exactly as PHP does: gmdate('Y-m-d\TH:i:s.000\Z', time())
-            string created = DateTime.UtcNow.ToString("yyyy-MM-dd\\THH:mm:ss.000\\Z");
+            string created = DateTime.UtcNow.ToString("yyyy-MM-dd\\THH:mm:ss.000\\Z", CultureInfo.InvariantCulture);
 
             // Generate a random value for the nonce
             int randomValue = RandomNumberGenerator.GetInt32(int.MaxValue);
@@ -133,7 +134,7 @@ namespace SyraTra.Core.Authentication
                 nsManager.AddNamespace("wsu", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
                 
                 // Get the current UTC time in ISO 8601 format exactly as PHP does: gmdate('Y-m-d\TH:i:s.000\Z', time())
-                string created = DateTime.UtcNow.ToString("yyyy-MM-dd\\THH:mm:ss.000\\Z");
+                string created = DateTime.UtcNow.ToString("yyyy-MM-dd\\THH:mm:ss.000\\Z", CultureInfo.InvariantCulture);
 
                 // Generate a random value for the nonce
                 int randomValue = RandomNumberGenerator.GetInt32(int.MaxValue);
@@ -289,6 +290,7 @@ namespace SyraTra.Core.Authentication
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error adding PHP-compatible WSSE security header to SOAP request");
+                throw;
             }
             
             return null;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.ServiceModel;
 using System.Xml.Linq;
@@ -46,7 +47,7 @@ public class WsseAuthenticator : IWsseAuthenticator
     public virtual string GenerateWsseSecurityHeader(OnvifCredentials credentials)
     {
         var nonce = _security.GenerateNonce();
-        var created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        var created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         var digest = _security.CreatePasswordDigest(credentials.Password, nonce, created);
 
         return BuildSecurityHeader(credentials.Username,

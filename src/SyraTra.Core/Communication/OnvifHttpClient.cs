@@ -84,8 +84,8 @@ public class OnvifHttpClient
             .Or<TimeoutException>()
             .Or<TaskCanceledException>(ex => ex.InnerException is TimeoutException)
             .WaitAndRetryAsync(
-                MaxRetryAttempts,
-                retryAttempt => TimeSpan.FromMilliseconds(RetryDelay.TotalMilliseconds * Math.Pow(2, retryAttempt - 1)), // Exponential backoff
+                Enumerable.Range(1, int.MaxValue).TakeWhile(retryAttempt => retryAttempt <= MaxRetryAttempts) // read on each request
+                    .Select(retryAttempt => TimeSpan.FromMilliseconds(RetryDelay.TotalMilliseconds * Math.Pow(2, retryAttempt - 1))), // Exponential backoff
                 (exception, timeSpan, retryCount, context) =>
                 {
                     _logger.LogWarning(exception,
@@ -270,7 +270,7 @@ public class OnvifHttpClient
             transaction?.Finish(SpanStatus.UnknownError);
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Unexpected error during HTTP operation: {Message}", ex.Message);
 
@@ -416,7 +416,7 @@ public class OnvifHttpClient
             transaction?.Finish(SpanStatus.UnknownError);
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Unexpected error during HTTP POST operation: {Message}", ex.Message);
 
@@ -524,7 +524,7 @@ public class OnvifHttpClient
             transaction?.Finish(SpanStatus.UnknownError);
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Unexpected error during HTTP bytes operation: {Message}", ex.Message);
 
@@ -563,7 +563,7 @@ public class OnvifHttpClient
         // Add basic authentication if credentials are provided
         if (credentials != null)
         {
-            var authInfo = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{credentials.Username}:{credentials.Password}"));
+            var authInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{credentials.Username}:{credentials.Password}"));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authInfo);
             
             client.DefaultRequestHeaders.Add("X-ONVIF-Authenticated", "true");

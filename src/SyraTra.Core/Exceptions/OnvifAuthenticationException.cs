@@ -23,7 +23,7 @@ namespace SyraTra.Core.Exceptions
         }
 
         public OnvifAuthenticationException(string message, Exception innerException, IEnumerable<Exception> authenticationExceptions)
-            : base(message, "Authentication", "AuthenticationFailure", innerException)
+            : base(message, "Authentication", "AuthenticationFailed", innerException)
         {
             AuthenticationExceptions = authenticationExceptions != null ? new List<Exception>(authenticationExceptions) : new List<Exception>();
         }
