@@ -140,8 +140,8 @@ public sealed partial class OnvifDevice
     private XElement VideoSourceElement(XName name) =>
         new(name,
             new XAttribute("token", "vsc_1"),
-            new XAttribute("UseCount", _profiles.Count),
             new XElement(Tt + "Name", "VideoSourceConfig"),
+            new XElement(Tt + "UseCount", _profiles.Count),
             new XElement(Tt + "SourceToken", VideoSourceToken),
             new XElement(Tt + "Bounds", new XAttribute("x", 0), new XAttribute("y", 0), new XAttribute("width", 1920), new XAttribute("height", 1080)));
 

@@ -88,7 +88,7 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetSnapshotUriRequest(profileToken);
-            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
+            using var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
                 Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), System.Text.Encoding.UTF8, "application/soap+xml")
             };
@@ -98,7 +98,7 @@ public class OnvifMedia2Service : IMediaService
                 _credentials);
             request.Headers.Authorization = authHeader;
 
-            var response = await _httpClient.SendAsync(request);
+            using var response = await _httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
             
             var responseContent = await response.Content.ReadAsStringAsync();
@@ -116,7 +116,7 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetProfilesRequest();
-            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
+            using var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
                 Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
@@ -126,7 +126,7 @@ public class OnvifMedia2Service : IMediaService
                 _credentials);
             request.Headers.Authorization = authHeader;
 
-            var response = await _httpClient.SendAsync(request);
+            using var response = await _httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
             
             var responseContent = await response.Content.ReadAsStringAsync();
@@ -137,7 +137,15 @@ public class OnvifMedia2Service : IMediaService
             foreach (var profile in profiles)
             {
                 profile.StreamUri = await GetStreamUri(profile.Token);
-                profile.SnapshotUri = await GetSnapshotUri(profile.Token);
+                try
+                {
+                    profile.SnapshotUri = await GetSnapshotUri(profile.Token);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.LogWarning(ex, "No snapshot available for profile " + profile.Token);
+                    profile.SnapshotUri = string.Empty;
+                }
             }
             
             return profiles;
@@ -154,7 +162,7 @@ public class OnvifMedia2Service : IMediaService
         try
         {
             var soapRequest = BuildGetStreamUriRequest(profileToken);
-            var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
+            using var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
             {
                 Content = new StringContent(WsseSoapHeader.AddTo(soapRequest, _authenticator, _credentials), Encoding.UTF8, "application/soap+xml")
             };
@@ -164,7 +172,7 @@ public class OnvifMedia2Service : IMediaService
                 _credentials);
             request.Headers.Authorization = authHeader;
 
-            var response = await _httpClient.SendAsync(request);
+            using var response = await _httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
             
             var responseContent = await response.Content.ReadAsStringAsync();
@@ -266,7 +274,7 @@ public class OnvifMedia2Service : IMediaService
                     Token = videoSource.Attribute("token")?.Value ?? string.Empty,
                     Name = videoSource.Element(tt + "Name")?.Value ?? string.Empty,
                     SourceToken = videoSource.Element(tt + "SourceToken")?.Value ?? string.Empty,
-                    UseCount = int.Parse(videoSource.Attribute("UseCount")?.Value ?? "0"),
+                    UseCount = int.Parse(videoSource.Element(tt + "UseCount")?.Value ?? "0"),
                     Bounds = bounds != null ? new ViewPort
                     {
                         X = int.Parse(bounds.Attribute("x")?.Value ?? "0"),

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -313,7 +314,7 @@ public class OnvifMediaService : IMediaService
 
     private async Task<T?> SendMediaRequestAsync<T>(string requestXml, Func<string, T?> parseMethod) where T : class
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
         {
             Content = new StringContent(requestXml, Encoding.UTF8, "application/soap+xml")
         };
@@ -332,10 +333,11 @@ public class OnvifMediaService : IMediaService
             catch (Exception ex)
             {
                 _logger?.LogWarning("Failed to add auth header: " + ex.Message);
+                throw;
             }
         }
 
-        var response = await _httpClient.SendAsync(request);
+        using var response = await _httpClient.SendAsync(request);
 
         if (!response.IsSuccessStatusCode)
         {
@@ -351,7 +353,7 @@ public class OnvifMediaService : IMediaService
 
     private async Task<bool> SendMediaBoolRequestAsync(string requestXml, Func<string, bool> parseMethod)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _mediaEndpoint)
         {
             Content = new StringContent(requestXml, Encoding.UTF8, "application/soap+xml")
         };
@@ -369,10 +371,11 @@ public class OnvifMediaService : IMediaService
             catch (Exception ex)
             {
                 _logger?.LogWarning("Failed to add auth header: " + ex.Message);
+                throw;
             }
         }
 
-        var response = await _httpClient.SendAsync(request);
+        using var response = await _httpClient.SendAsync(request);
 
         if (!response.IsSuccessStatusCode)
         {
@@ -450,7 +453,7 @@ public class OnvifMediaService : IMediaService
   </soap:Header>
   <soap:Body>
     <trt:GetVideoEncoderConfiguration>
-      <trt:ConfigurationToken>{configurationToken}</trt:ConfigurationToken>
+      <trt:ConfigurationToken>{SecurityElement.Escape(configurationToken)}</trt:ConfigurationToken>
     </trt:GetVideoEncoderConfiguration>
   </soap:Body>
 </soap:Envelope>";
@@ -470,8 +473,8 @@ public class OnvifMediaService : IMediaService
   </soap:Header>
   <soap:Body>
     <trt:SetVideoEncoderConfiguration>
-      <trt:Configuration token=""{configuration.Token}"">
-        <tt:Name>{configuration.Name}</tt:Name>
+      <trt:Configuration token=""{SecurityElement.Escape(configuration.Token)}"">
+        <tt:Name>{SecurityElement.Escape(configuration.Name)}</tt:Name>
         <tt:UseCount>1</tt:UseCount>
         <tt:Encoding>{configuration.Encoding}</tt:Encoding>
         <tt:Resolution>
@@ -695,7 +698,7 @@ public class OnvifMediaService : IMediaService
             Token = vsConfig.Attribute("token")?.Value ?? string.Empty,
             Name = vsConfig.Element(tt + "Name")?.Value ?? string.Empty,
             SourceToken = vsConfig.Element(tt + "SourceToken")?.Value ?? string.Empty,
-            UseCount = TryParseInt(vsConfig.Attribute("UseCount")?.Value, 0),
+            UseCount = TryParseInt(vsConfig.Element(tt + "UseCount")?.Value, 0),
             Bounds = boundsElement != null ? new ViewPort
             {
                 X = x,
