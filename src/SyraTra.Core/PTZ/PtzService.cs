@@ -399,6 +399,7 @@ public class PtzService : IPtzService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error applying authentication: {Message}", ex.Message);
+                throw;
             }
         }
 
