@@ -364,7 +364,7 @@ public class OnvifEventsService : IEventsService
             var terminationTime = DateTime.UtcNow.Add(initialTerminationTime.Value);
             terminationTimeXml = $@"
         <wsnt:InitialTerminationTime>
-            {terminationTime:yyyy-MM-ddTHH:mm:ss.fffZ}
+            {terminationTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)}
         </wsnt:InitialTerminationTime>";
         }
 
@@ -425,7 +425,7 @@ public class OnvifEventsService : IEventsService
     <soap:Header>{securityHeader}</soap:Header>
     <soap:Body>
         <wsnt:Renew>
-            <wsnt:TerminationTime>{terminationTimeStr:yyyy-MM-ddTHH:mm:ss.fffZ}</wsnt:TerminationTime>
+            <wsnt:TerminationTime>{terminationTimeStr.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)}</wsnt:TerminationTime>
         </wsnt:Renew>
     </soap:Body>
 </soap:Envelope>";

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Xml.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -276,8 +277,8 @@ namespace SyraTra.Core.Recording
             try
             {
                 var exportElem = new XElement(trc + "ExportRecordedData",
-                    new XElement(trc + "StartTime", startTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
-                    new XElement(trc + "EndTime", endTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
+                    new XElement(trc + "StartTime", startTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)),
+                    new XElement(trc + "EndTime", endTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)),
                     new XElement(trc + "RecordingToken", recordingToken));
 
                 if (trackTokens != null && trackTokens.Any())

@@ -123,12 +123,12 @@ namespace SyraTra.Core.Recording
             {
                 // Build the FindEvents request
                 XElement findEvents = new XElement(tse + "FindEvents",
-                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"))
+                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                 );
 
                 if (endPoint.HasValue)
                 {
-                    findEvents.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")));
+                    findEvents.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)));
                 }
 
                 findEvents.Add(SerializeSearchScope(scope));
@@ -206,12 +206,12 @@ namespace SyraTra.Core.Recording
             {
                 // Build the FindPTZPosition request
                 XElement findPTZ = new XElement(tse + "FindPTZPosition",
-                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"))
+                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                 );
 
                 if (endPoint.HasValue)
                 {
-                    findPTZ.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")));
+                    findPTZ.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)));
                 }
 
                 findPTZ.Add(SerializeSearchScope(scope));
@@ -256,12 +256,12 @@ namespace SyraTra.Core.Recording
             {
                 // Build the FindMetadata request
                 XElement findMetadata = new XElement(tse + "FindMetadata",
-                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"))
+                    new XElement(tse + "StartPoint", startPoint.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                 );
 
                 if (endPoint.HasValue)
                 {
-                    findMetadata.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")));
+                    findMetadata.Add(new XElement(tse + "EndPoint", endPoint.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)));
                 }
 
                 findMetadata.Add(SerializeSearchScope(scope));
@@ -325,7 +325,7 @@ namespace SyraTra.Core.Recording
             {
                 // Build the GetMediaAttributes request
                 XElement getAttributes = new XElement(tse + "GetMediaAttributes",
-                    new XElement(tse + "Time", time.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"))
+                    new XElement(tse + "Time", time.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                 );
 
                 foreach (string token in recordingTokens)
