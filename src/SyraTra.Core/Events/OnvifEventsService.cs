@@ -142,6 +142,7 @@ public class OnvifEventsService : IEventsService
             if (_monitoringTasks.TryGetValue(subscriptionId, out var cts))
             {
                 cts.Cancel();
+                cts.Dispose();
                 _monitoringTasks.TryRemove(subscriptionId, out _);
             }
         }
@@ -205,6 +206,7 @@ public class OnvifEventsService : IEventsService
         if (_monitoringTasks.TryGetValue(subscriptionId, out var cts))
         {
             cts.Cancel();
+            cts.Dispose();
             _monitoringTasks.TryRemove(subscriptionId, out _);
         }
 
@@ -223,7 +225,7 @@ public class OnvifEventsService : IEventsService
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Error getting event topics");
-            return new List<string>();
+            throw;
         }
     }
 
@@ -256,7 +258,7 @@ public class OnvifEventsService : IEventsService
                 // Renew subscription if needed
                 if (response.TerminationTime != null)
                 {
-                    var timeUntilExpiry = response.TerminationTime.Value.Subtract(DateTime.UtcNow);
+                    var timeUntilExpiry = response.TerminationTime.Value.Subtract(response.CurrentTime);
                     if (timeUntilExpiry < TimeSpan.FromMinutes(5))
                     {
                         await RenewAsync(subscriptionId, TimeSpan.FromHours(1));
@@ -527,7 +529,7 @@ public class OnvifEventsService : IEventsService
             SubscriptionId = subscriptionId,
             Address = address,
             CreatedAt = DateTime.UtcNow,
-            CurrentTime = ParseTimeSpan(currentTime),
+            CurrentTime = ParseDateTime(currentTime),
             TerminationTime = ParseDateTime(terminationTime),
             IsActive = true
         };

@@ -75,7 +75,7 @@ namespace SyraTra.Core.Recording
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error getting recordings");
-                return new List<Recording>();
+                throw;
             }
         }
 
@@ -161,7 +161,7 @@ namespace SyraTra.Core.Recording
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error getting recording jobs");
-                return new List<RecordingJob>();
+                throw;
             }
         }
 
@@ -410,8 +410,8 @@ namespace SyraTra.Core.Recording
                 DynamicTracks = bool.Parse(capabilitiesElem.Attribute("DynamicTracks")?.Value ?? "false"),
                 Encoding = capabilitiesElem.Attribute("Encoding")?.Value ?? string.Empty,
                 MaxRecordings = int.Parse(capabilitiesElem.Attribute("MaxRecordings")?.Value ?? "0"),
-                MaxTotalRate = int.Parse(capabilitiesElem.Attribute("MaxTotalRate")?.Value ?? "0"),
-                MaxRate = int.Parse(capabilitiesElem.Attribute("MaxRate")?.Value ?? "0")
+                MaxTotalRate = (int)float.Parse(capabilitiesElem.Attribute("MaxTotalRate")?.Value ?? "0", CultureInfo.InvariantCulture),
+                MaxRate = (int)float.Parse(capabilitiesElem.Attribute("MaxRate")?.Value ?? "0", CultureInfo.InvariantCulture)
             };
         }
 

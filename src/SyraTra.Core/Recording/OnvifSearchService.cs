@@ -103,7 +103,7 @@ namespace SyraTra.Core.Recording
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error getting recording search results for token " + searchToken);
-                return new List<FindRecordingResult>();
+                throw;
             }
         }
 
@@ -187,7 +187,7 @@ namespace SyraTra.Core.Recording
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error getting event search results for token " + searchToken);
-                return new List<FindEventResult>();
+                throw;
             }
         }
 
@@ -342,7 +342,7 @@ namespace SyraTra.Core.Recording
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error getting media attributes");
-                return new List<TrackInformation>();
+                throw;
             }
         }
 

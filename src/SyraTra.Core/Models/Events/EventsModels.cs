@@ -14,8 +14,8 @@ public class EventSubscription
     /// <summary>When the subscription was created</summary>
     public DateTime CreatedAt { get; set; }
 
-    /// <summary>Current time reported by the device, when given as a duration</summary>
-    public TimeSpan? CurrentTime { get; set; }
+    /// <summary>Current time reported by the device</summary>
+    public DateTime? CurrentTime { get; set; }
 
     /// <summary>When the subscription ends</summary>
     public DateTime? TerminationTime { get; set; }
