@@ -767,24 +767,6 @@ public class OnvifEventsService : IEventsService
     }
 
     /// <summary>
-    /// Parses TimeSpan from string
-    /// </summary>
-    private TimeSpan? ParseTimeSpan(string? timeSpanStr)
-    {
-        if (string.IsNullOrEmpty(timeSpanStr))
-            return null;
-
-        try
-        {
-            return System.Xml.XmlConvert.ToTimeSpan(timeSpanStr);
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
-    /// <summary>
     /// Parses termination time from renew response
     /// </summary>
     private DateTime? ParseTerminationTime(string soapResponse)
